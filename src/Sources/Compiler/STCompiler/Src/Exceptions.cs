@@ -39,6 +39,7 @@ namespace STComp05
                 argLower = args[i];
                 if (string.IsNullOrEmpty(argLower)) continue;
                 argLower = argLower.ToLower(CultureInfo.CurrentCulture);
+                if (args[i] == "-D" || args[i] == "-U") argLower = args[i];
                 switch (argLower)
                 {
                     case "--opt":
@@ -888,68 +889,6 @@ Usage (1 - 4):
                         gen_code.GenerateDebugFile(xdoc, roott, MyArgs,
                             GenFilePath, string.Empty, (DebugContents)0);
                         xdoc.Save(DebugFilePath);
-
-                        ConsoleColor previousColor = Console.ForegroundColor;
-                        Console.ForegroundColor = ConsoleColor.Green;
-                        Console.WriteLine("[OK]");
-                        Console.ForegroundColor = previousColor;
-                        {
-                            int inAddr = gen_code.CodeAlloc.GetMinAllocAdress();
-                            int highAddr = gen_code.CodeAlloc.GetMaxAllocAdress();
-                            gen_code.CodeBlock.MemBlockToBinFile(GenFilePath, inAddr, highAddr);
-                        }
-                    }
-                }
-            }
-
-            STUtils.PrintErrorsToConsole(MyArgs.Errors);
-
-            Console.WriteLine("Press Enter");
-            Console.In.Read();
-        }
-
-        public static void ILMain(String[] args)
-        {
-            STParser p = new STParser();
-            STParser.ParserArguments MyArgs;
-            String MyFilePath = System.IO.Path.Combine("F:\\Projekty\\CPDev\\ILComp\\CPDev\\STComp", "cmd_monitor.cil");
-            String GenFilePath = System.IO.Path.ChangeExtension(MyFilePath, ".xcp");
-            String DebugFilePath = System.IO.Path.ChangeExtension(MyFilePath, ".dcp");
-
-            String MyFilePath2 = ".\\src\\VM\\vmspec\\VMSpec.xml";
-            StreamReader r = new StreamReader(MyFilePath, Encoding.Default);     // o ile wiem " Encoding.Unicode" nie zmienia nic w ASCCI
-            String template_file = r.ReadToEnd();
-            r.Close();
-            Boolean result;
-            MyArgs = p.AutoParseILString(template_file, MyFilePath2, out result, MyFilePath, 112, 48);
-            if (result)
-            {
-                result = p.RemoveUnusedTypes(MyArgs);
-                if (result)
-                {
-                    VMCodeGenerator gen_code = new VMCodeGenerator();
-                    result = gen_code.BeginGenerateCode(MyArgs);
-
-                    if (result)
-                    {
-                        XmlDocument xdoc = new XmlDocument();
-                        xdoc.AppendChild(xdoc.CreateXmlDeclaration("1.0", "utf-8", "yes"));
-                        XmlElement roott = xdoc.CreateElement("CPDEV");
-                        XmlAttribute version1 = xdoc.CreateAttribute("version");
-                        version1.Value = "1.0";
-                        roott.Attributes.Append(version1);
-                        xdoc.AppendChild(roott);
-                        gen_code.GenerateDebugFile(xdoc, roott, MyArgs,
-                            GenFilePath, string.Empty, 0);
-                        xdoc.Save(DebugFilePath);
-
-                        foreach (STProgram itP in MyArgs.GlobalRoot.GetTreePrograms())
-                        {
-                            Console.WriteLine("Program: {0} -- {1}", itP.PNazwa, itP.UserComment);
-                            Console.WriteLine(itP.fInitCode.GetInstructions());
-                            Console.Write(itP.fBodyCode.GetInstructions());
-                            Console.WriteLine();
-                        }
 
                         ConsoleColor previousColor = Console.ForegroundColor;
                         Console.ForegroundColor = ConsoleColor.Green;
