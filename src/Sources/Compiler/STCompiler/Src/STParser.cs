@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CPDev.STComp05
 {
@@ -22,6 +23,11 @@ namespace CPDev.STComp05
     public partial class STParser
     {
         public const Int32 CompilerVersion = 0x00060000;
+        private static readonly String[] TopKeywords = { "PROGRAM", "FUNCTION_BLOCK", "FUNCTION", "VAR_GLOBAL" };
+        private ParserArguments Args;
+        private List<STToken> T;     // the tokens, the last one marks the end of the text
+        private Int32 P;
+        private STPou Pou;           // the POU being compiled; null for VAR_GLOBAL
 
         /// <summary>
         /// Everything a compilation reads and produces
@@ -40,6 +46,20 @@ namespace CPDev.STComp05
             public Dictionary<String, List<STToken>> Symbols = new Dictionary<String, List<STToken>>(StringComparer.OrdinalIgnoreCase);
             public List<String> SourceNames = new List<String>();
             public List<String> SourceTexts = new List<String>();
+
+            /// <summary>
+            /// Adds a message at a token; without a token at the compiled file
+            /// </summary>
+            public void Report(STToken At, String Text, Boolean Warning)
+            {
+                String File = At == null ? FileName : At.Source >= 0 ? SourceNames[At.Source] : "command line";
+                if (At == null)
+                    At = new STToken();
+                if (Warning)
+                    Errors.AddWarning(File, At.Pos, At.Line, At.Col, Text);
+                else
+                    Errors.AddError(File, At.Pos, At.Line, At.Col, Text);
+            }
         }
 
         /// <summary>
@@ -91,14 +111,49 @@ namespace CPDev.STComp05
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Tokenizes and preprocesses the text, then compiles all declarations, then all bodies
+        /// </summary>
         public Boolean DoCompilationProcess(ParserArguments Args, String Text)
         {
-            throw new NotImplementedException();
+            this.Args = Args;
+            Args.SourceNames.Add(Args.FileName);
+            Args.SourceTexts.Add(Text);
+            T = new STTokenizer(Args.ScannerFlags).TokenizeSTStream(Text.ToCharArray(), 0).Items.FindAll(t => t.Typ != STTokenType.Pragma);
+            STToken Last = T.Count > 0 ? T[T.Count - 1] : new STToken { Line = 1, Col = 1 };
+            T.Add(Last.With(null, "end of file"));
+            T[T.Count - 1].Typ = STTokenType.Operator;
+            for (P = 0; P < T.Count - 1; )
+                Guard(null, Split);
+            List<STPou> Pous = Args.GlobalRoot.Lista.OfType<STPou>().ToList();
+            foreach (STPou it in Pous)
+                Guard(it, Declarations);
+            foreach (STPou it in Pous)
+            {
+                if (!it.Failed && (Args.CompilerFlags & 0x8000) == 0)
+                    Guard(it, Body);
+            }
+            foreach (STIdentifier it in Args.GlobalRoot.Lista)
+            {
+                foreach (STVariable v in it is STPou ? ((STPou)it).Vars : new List<STVariable> { (STVariable)it })
+                {
+                    if (!v.Used && v.Nazwa[0] != '?' && (Args.CompilerFlags & 0x40) != 0)
+                        Args.Report(v.Token, String.Format("Variable '{0}' is never used", v.Nazwa), true);
+                }
+            }
+            return !Args.Errors.HasErrors();
         }
 
+        /// <summary>
+        /// Removes the function blocks and functions that no POU uses
+        /// </summary>
         public Boolean RemoveUnusedTypes(ParserArguments Args, out Boolean Found)
         {
-            throw new NotImplementedException();
+            List<STPou> Used = new List<STPou>();
+            foreach (STPou it in Args.GlobalRoot.Lista.OfType<STPou>())
+                Used.AddRange(it.Uses.FindAll(u => u != it));
+            Found = Args.GlobalRoot.Lista.RemoveAll(it => it is STPou && it.TypeCat != STTypeCat.Program && !Used.Contains((STPou)it)) > 0;
+            return true;
         }
 
         public Boolean RemoveUnusedTypes(ParserArguments Args)
@@ -114,6 +169,139 @@ namespace CPDev.STComp05
             if (Result)
                 Result = DoCompilationProcess(Args, Text);
             return Args;
+        }
+        private void Guard(STPou It, Action Work)
+        {
+            Pou = It;
+            try
+            {
+                Work();
+            }
+            catch (STParseError ex)
+            {
+                Args.Report(ex.Token ?? T[P], ex.Message, false);
+                if (It != null)
+                    It.Failed = true;
+            }
+        }
+
+        // Pass 0: a VAR_GLOBAL section, or a POU with its END_ keyword found
+        private void Split()
+        {
+            STToken Start = T[P];
+            String Kw = Start.Tekst.ToUpperInvariant();
+            Int32 End = T.FindIndex(P, t => Same(t.Tekst, Kw == "VAR_GLOBAL" ? "END_VAR" : "END_" + Kw));
+            Int32 Next = End + 1;
+            try
+            {
+                if (Array.IndexOf(TopKeywords, Kw) < 0)
+                {
+                    Next = T.FindIndex(P + 1, t => Array.IndexOf(TopKeywords, t.Tekst.ToUpperInvariant()) >= 0);
+                    throw new STParseError(Start, String.Format("'PROGRAM' expected but '{0}' found", Start.Tekst));
+                }
+                if (End < 0)
+                    throw new STParseError(Start, String.Format("'{0}' expected but end of file found", Kw == "VAR_GLOBAL" ? "END_VAR" : "END_" + Kw));
+                if (Kw == "VAR_GLOBAL")
+                {
+                    VarSection();
+                    return;
+                }
+                P++;
+                STToken Name = T[P];
+                STPou New = new STPou { Token = Start, TypeCat = Kw == "PROGRAM" ? STTypeCat.Program : Kw == "FUNCTION" ?
+                    STTypeCat.Function : STTypeCat.FunctionBlock, Nazwa = Ident(), End = End, EndToken = T[End], DeclStart = P };
+                if (New.TypeCat == STTypeCat.Function)
+                    New.Vars.Add(new STVariable { Nazwa = New.Nazwa, Token = Name, Section = "VAR", Used = true });
+                Declare(Args.GlobalRoot.Lista, New, Name);
+            }
+            finally
+            {
+                P = Next > 0 ? Next : T.Count - 1;
+            }
+        }
+
+        private void Declarations()
+        {
+            P = Pou.DeclStart;
+            if (Pou.TypeCat == STTypeCat.Function)
+            {
+                Expect(":");
+                STToken At = T[P];
+                if (!Args.VMSpec.Types.TryGetValue(Ident(), out Pou.Vars[0].Typ))
+                    throw new STParseError(At, String.Format("Unknown type '{0}'", At.Tekst));
+            }
+            while (T[P].Tekst.StartsWith("VAR", StringComparison.OrdinalIgnoreCase))
+                VarSection();
+            Pou.BodyStart = P;
+        }
+
+        private void VarSection()
+        {
+            STToken At = T[P++];
+            String Section = At.Tekst.ToUpperInvariant();
+            Boolean ReadOnly = Accept("CONSTANT");
+            Boolean Global = Section == "VAR_GLOBAL";
+            if (Array.IndexOf(new String[] { "VAR", "VAR_INPUT", "VAR_OUTPUT", "VAR_TEMP", "VAR_EXTERNAL", "VAR_GLOBAL" }, Section) < 0
+                || (Section == "VAR_EXTERNAL" && Pou.TypeCat != STTypeCat.Program)
+                || (Global && Pou != null && (Pou.TypeCat != STTypeCat.Program || (Args.CompilerFlags & 0x400) == 0)))
+                throw new STParseError(At, String.Format("'{0}' is not allowed in '{1}'", At.Tekst, Pou.Nazwa));
+            while (!Accept("END_VAR"))
+            {
+                List<STToken> Names = new List<STToken> { T[P] };
+                Ident();
+                while (Accept(","))
+                {
+                    Names.Add(T[P]);
+                    Ident();
+                }
+                Expect(":");
+                STToken TypeTok = T[P];
+                String TypeName = Ident();
+                VMType Typ;
+                Args.VMSpec.Types.TryGetValue(TypeName, out Typ);
+                STPou Block = Global ? null : (STPou)Args.GlobalRoot.Lista.Find(it => it.TypeCat == STTypeCat.FunctionBlock && Same(it.Nazwa, TypeName));
+                if (Typ == null && Block == null)
+                    throw new STParseError(TypeTok, String.Format("Unknown type '{0}'", TypeName));
+                STToken Init = null;
+                if (Typ != null && Accept(":="))
+                {
+                    STToken InitAt = T[P];
+                    VMOperand v = Constant();
+                    Check(v, Typ, InitAt);
+                    Init = v.Literal;
+                }
+                Expect(";");
+                foreach (STToken n in Names)
+                {
+                    STVariable g = FindGlobal(n.Tekst);
+                    if (Section == "VAR_EXTERNAL" && (g == null || g.Typ != Typ))
+                        throw new STParseError(n, String.Format("Global variable '{0} : {1}' is not declared", n.Tekst, TypeName));
+                    STVariable v = new STVariable { Nazwa = n.Tekst, Token = n, Typ = Typ, Block = Block, Section = Section, Constant = ReadOnly, Init = Init };
+                    if (Global)
+                        Declare(Args.GlobalRoot.Lista, v, n);
+                    else if (Section != "VAR_EXTERNAL")
+                        Declare(Pou.Vars, v, n);
+                }
+                if (Block != null)
+                    Pou.Uses.Add(Block);
+            }
+        }
+
+        private static void Declare<TId>(List<TId> Scope, TId Id, STToken At) where TId : STIdentifier
+        {
+            if (Scope.Exists(it => Same(it.Nazwa, Id.Nazwa)))
+                throw new STParseError(At, String.Format("Duplicate identifier '{0}'", Id.Nazwa));
+            Scope.Add(Id);
+        }
+
+        private STVariable FindGlobal(String Name)
+        {
+            return (STVariable)Args.GlobalRoot.Lista.Find(it => it is STVariable && Same(it.Nazwa, Name));
+        }
+
+        private static Boolean Same(String a, String b)
+        {
+            return String.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -19,6 +19,14 @@ namespace CPDev.STComp05
         public Int32 Line;
         public Int32 Col;
         public Int32 Source;     // index of ParserArguments.SourceNames; -4 the command line
+
+        public STToken With(Object Value, String Tekst)
+        {
+            STToken t = (STToken)MemberwiseClone();
+            t.Value = Value;
+            t.Tekst = Tekst;
+            return t;
+        }
     }
 
     /// <summary>

@@ -1,20 +1,98 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 
 namespace CPDev.STComp05
 {
+    /// <summary>
+    /// An operand: a variable path (its address), a label (its address) or bytes; an expression value when Typ
+    /// or Literal is set (a literal is not yet in memory)
+    /// </summary>
+    public class VMOperand
+    {
+        public String Tekst;
+        public Int32 Size = 2;
+        public List<STVariable> Path;
+        public String Label;
+        public Byte[] Data;
+        public VMType Typ;
+        public STToken Literal;
+
+        public static VMOperand Var(List<STVariable> Path)
+        {
+            Path.ForEach(v => v.Used = true);
+            return new VMOperand { Path = Path, Typ = Path[Path.Count - 1].Typ, Tekst = String.Join(".", Path.ConvertAll(v => v.Nazwa)) };
+        }
+
+        public static VMOperand Lab(String Name)
+        {
+            return new VMOperand { Tekst = Name, Label = Name };
+        }
+
+        public static VMOperand Num(Int64 Value, Int32 Size)
+        {
+            return new VMOperand { Tekst = Value.ToString(), Size = Size, Data = BitConverter.GetBytes(Value)[0..Size] };
+        }
+    }
+
+    /// <summary>
+    /// An instruction; without Mnemonic a line of the listing only: a label, or the place of a statement (Source)
+    /// </summary>
+    public class VMInstruction
+    {
+        public String Mnemonic;
+        public Byte[] Code;
+        public VMOperand[] Args = new VMOperand[0];
+        public String Label;
+        public STToken Source;
+        public Int32 Address;
+
+        public Int32 Size
+        {
+            get
+            {
+                Int32 s = Code == null ? 0 : Code.Length;
+                foreach (VMOperand it in Args)
+                    s += it.Size;
+                return s;
+            }
+        }
+    }
+
+    public class InstructionList : List<VMInstruction>
+    {
+        public void Sys(VMSpecification Spec, String Name, params VMOperand[] Args)
+        {
+            Add(new VMInstruction { Mnemonic = Name, Code = Spec.SysCode(Name), Args = Args });
+        }
+
+        public void Mcd(VMSpecification Spec, VMOperand Dst, Byte[] Data, String Tekst)
+        {
+            Sys(Spec, "MCD", Dst, VMOperand.Num(Data.Length, 1), new VMOperand { Size = Data.Length, Data = Data, Tekst = Tekst });
+        }
+
+        public void PutLabel(String Name)
+        {
+            Add(new VMInstruction { Label = Name });
+        }
+    }
+
     /// <summary>
     /// The used part of the code memory
     /// </summary>
     public class CodeAllocator
     {
+        public Int32 Low;
+        public Int32 High;
+
         public Int32 GetMinAllocAdress()
         {
-            throw new NotImplementedException();
+            return Low;
         }
 
         public Int32 GetMaxAllocAdress()
         {
-            throw new NotImplementedException();
+            return High;
         }
     }
 
@@ -23,9 +101,12 @@ namespace CPDev.STComp05
     /// </summary>
     public class CodeBlock
     {
+        public Byte[] Memory = new Byte[0x10000];
+
         public void MemBlockToBinFile(String File, Int32 Low, Int32 High)
         {
-            throw new NotImplementedException();
+            using (FileStream s = new FileStream(File, FileMode.Create))
+                s.Write(Memory, Low, High - Low);
         }
     }
 }
