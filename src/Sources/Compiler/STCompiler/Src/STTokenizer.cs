@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CPDev.STComp05
 {
@@ -60,8 +60,12 @@ namespace CPDev.STComp05
     /// </summary>
     public class STTokenizer
     {
-        private static readonly String[] Operators = { ":=", "=>", "<=", ">=", "<>", "**", "..",
-            "(", ")", "[", "]", "+", "-", "*", "/", "=", "<", ">", "&", ".", ":", "#" };
+        // A group per token type, named as in STTokenType
+        private static readonly Regex Lexer = new Regex(@"\G(?:(?<Time>(?i:TIME|T)#-?(?:[\d_.]+(?i:ms|[dhms]))+)|(?<Identifier>[A-Za-z_]\w*)" +
+            @"|(?<Real>\d[\d_]*\.\d[\d_]*(?:[Ee][+-]?\d+)?)|(?<Integer>\d[\d_]*(?:#[\dA-Fa-f_]+)?)|(?<String>'(?:\$.|[^'$])*')" +
+            @"|(?<Operator>:=|=>|<=|>=|<>|\*\*|\.\.|[-()\[\]+*/=<>&.:#])|(?<Comma>,)|(?<Semicolon>;))", RegexOptions.Singleline);
+        private static readonly String[] Units = { "ms", "s", "m", "h", "d" };
+        private static readonly Int64[] UnitMs = { 1, 1000, 60000, 3600000, 86400000 };
         private Int32 Flags;
 
         public STTokenizer(Int32 ScannerFlags)
@@ -72,184 +76,93 @@ namespace CPDev.STComp05
         public TokenList TokenizeSTStream(Char[] Text, Int32 Source)
         {
             TokenList Result = new TokenList();
-            Int32 Len = Text.Length, i = 0, Line = 1, LineStart = 0;
+            String s = new String(Text);
+            Int32 i = 0, Last = 0, Line = 1, LineStart = 0;
             while (true)
             {
-                for (; i < Len && Char.IsWhiteSpace(Text[i]); i++)
+                while (i < s.Length && Char.IsWhiteSpace(s[i]))
+                    i++;
+                if (i >= s.Length)
+                    return Result;
+                for (; Last < i; Last++)
                 {
-                    if (Text[i] == '\n')
+                    if (s[Last] == '\n')
                     {
                         Line++;
-                        LineStart = i + 1;
+                        LineStart = Last + 1;
                     }
                 }
-                if (i >= Len)
-                    break;
-                STToken t = new STToken { Pos = i, Line = Line, Col = i - LineStart + 1, Source = Source, Typ = STTokenType.Unknown };
-                Char c = Text[i];
-                Char n = i + 1 < Len ? Text[i + 1] : '\0';
-                Int32 j = i + 1;
-                if (c == '(' && n == '*')
+                STToken t = new STToken { Typ = STTokenType.Unknown, Pos = i, Line = Line, Col = i - LineStart + 1, Source = Source };
+                Int32 j = i + 1, Depth;
+                Match m = Lexer.Match(s, i);
+                if (String.CompareOrdinal(s, i, "//", 0, 2) == 0 && (Flags & 0x10) != 0)
                 {
-                    Int32 Depth = 0;
-                    for (j = i; j + 1 < Len; j++)
+                    i = s.IndexOf('\n', i) < 0 ? s.Length : s.IndexOf('\n', i);
+                    continue;
+                }
+                if (String.CompareOrdinal(s, i, "(*", 0, 2) == 0)
+                {
+                    // (* comment *), nested when enabled; (*$ pragma *)
+                    for (j = i + 2, Depth = 1; Depth > 0 && j < s.Length; j++)
                     {
-                        if (Text[j] == '(' && Text[j + 1] == '*' && (Depth == 0 || (Flags & 0x20) != 0))
-                        {
-                            Depth++;
+                        Int32 d = String.CompareOrdinal(s, j, "*)", 0, 2) == 0 ? -1 : String.CompareOrdinal(s, j, "(*", 0, 2) == 0 && (Flags & 0x20) != 0 ? 1 : 0;
+                        Depth += d;
+                        if (d != 0)
                             j++;
-                        }
-                        else if (Text[j] == '*' && Text[j + 1] == ')' && --Depth == 0)
-                            break;
-                        if (Text[j] == '\n')
-                        {
-                            Line++;
-                            LineStart = j + 1;
-                        }
                     }
-                    j += 2;
-                    if (Depth == 0 && i + 2 < Len && Text[i + 2] == '$')
-                    {
-                        t.Typ = STTokenType.Pragma;
-                        t.Tekst = new String(Text, i + 3, j - i - 5);
-                    }
-                    else if (Depth == 0)
+                    if (Depth == 0 && s[i + 2] != '$')
                     {
                         i = j;
                         continue;
                     }
-                    j = Math.Min(j, Len);
-                }
-                else if (c == '/' && n == '/' && (Flags & 0x10) != 0)
-                {
-                    while (i < Len && Text[i] != '\n')
-                        i++;
-                    continue;
-                }
-                else if (Char.IsLetter(c) || c == '_')
-                {
-                    while (j < Len && (Char.IsLetterOrDigit(Text[j]) || Text[j] == '_'))
-                        j++;
-                    String Id = new String(Text, i, j - i);
-                    if (j < Len && Text[j] == '#' && (Id.ToUpperInvariant() == "T" || Id.ToUpperInvariant() == "TIME"))
-                        j = ScanTime(Text, j + 1, t);
-                    else
+                    if (Depth == 0)
                     {
-                        t.Typ = STTokenType.Identifier;
-                        t.Tekst = (Flags & 0x80) != 0 ? Id.ToUpperInvariant() : Id;
+                        t.Typ = STTokenType.Pragma;
+                        t.Tekst = s.Substring(i + 3, j - i - 5);
                     }
                 }
-                else if (Char.IsDigit(c))
-                    j = ScanNumber(Text, i, t);
-                else if (c == '\'')
+                else if (m.Success)
                 {
-                    StringBuilder s = new StringBuilder();
-                    for (; j < Len && Text[j] != '\''; j++)
+                    j = i + m.Length;
+                    for (STTokenType Typ = STTokenType.Identifier; Typ <= STTokenType.Semicolon; Typ++)
                     {
-                        if (Text[j] == '$' && j + 1 < Len)
-                            j++;
-                        s.Append(Text[j]);
+                        if (m.Groups[Typ.ToString()].Success)
+                            t.Typ = Typ == STTokenType.Semicolon && (Flags & 0x02) != 0 ? STTokenType.Comma : Typ;
                     }
-                    if (j++ < Len)
-                    {
-                        t.Typ = STTokenType.String;
-                        t.Value = s.ToString();
-                    }
-                    j = Math.Min(j, Len);
+                    if (t.Typ == STTokenType.Identifier && (Flags & 0x80) != 0)
+                        t.Tekst = m.Value.ToUpperInvariant();
+                    if (t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator)
+                        t.Value = LiteralValue(t.Typ, m.Value.Replace("_", ""));
+                    if (t.Value == null && t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator)
+                        t.Typ = STTokenType.Unknown;
                 }
-                else if (c == ',' || (c == ';' && (Flags & 0x02) != 0))
-                    t.Typ = STTokenType.Comma;
-                else if (c == ';')
-                    t.Typ = STTokenType.Semicolon;
-                else
-                {
-                    foreach (String op in Operators)
-                    {
-                        if (op[0] == c && (op.Length == 1 || op[1] == n))
-                        {
-                            t.Typ = STTokenType.Operator;
-                            j = i + op.Length;
-                            break;
-                        }
-                    }
-                }
-                if (t.Tekst == null)
-                    t.Tekst = new String(Text, i, j - i);
+                t.Tekst = t.Tekst ?? s.Substring(i, j - i);
                 Result.Items.Add(t);
                 i = j;
             }
-            return Result;
         }
 
-        // [0-9_]+ [# [0-9A-Fa-f_]+] | [0-9_]+ . [0-9_]+ [E [+-] [0-9]+]
-        private static Int32 ScanNumber(Char[] Text, Int32 i, STToken t)
+        // The value of a literal, null when it is not valid
+        private static Object LiteralValue(STTokenType Typ, String x)
         {
-            Int32 j = SkipDigits(Text, i, false);
-            String Digits = new String(Text, i, j - i).Replace("_", "");
             try
             {
-                if (j < Text.Length && Text[j] == '#')
-                {
-                    Int32 k = SkipDigits(Text, j + 1, true);
-                    t.Value = Convert.ToInt64(new String(Text, j + 1, k - j - 1).Replace("_", ""), Int32.Parse(Digits));
-                    t.Typ = STTokenType.Integer;
-                    return k;
-                }
-                if (j + 1 < Text.Length && Text[j] == '.' && Char.IsDigit(Text[j + 1]))
-                {
-                    j = SkipDigits(Text, j + 1, false);
-                    if (j + 1 < Text.Length && (Text[j] == 'E' || Text[j] == 'e'))
-                    {
-                        Int32 k = j + 1 < Text.Length && (Text[j + 1] == '+' || Text[j + 1] == '-') ? j + 2 : j + 1;
-                        if (k < Text.Length && Char.IsDigit(Text[k]))
-                            j = SkipDigits(Text, k, false);
-                    }
-                    t.Value = Double.Parse(new String(Text, i, j - i).Replace("_", ""), CultureInfo.InvariantCulture);
-                    t.Typ = STTokenType.Real;
-                    return j;
-                }
-                t.Value = Int64.Parse(Digits, CultureInfo.InvariantCulture);
-                t.Typ = STTokenType.Integer;
+                Int32 h = x.IndexOf('#');
+                if (Typ == STTokenType.Integer)
+                    return h < 0 ? Int64.Parse(x) : Convert.ToInt64(x.Substring(h + 1), Int32.Parse(x.Substring(0, h)));
+                if (Typ == STTokenType.Real)
+                    return Double.Parse(x, CultureInfo.InvariantCulture);
+                if (Typ == STTokenType.String)
+                    return Regex.Replace(x.Substring(1, x.Length - 2), @"\$(.)", "$1");
+                Double Ms = 0;
+                foreach (Match it in Regex.Matches(x.Substring(h + 1), @"([\d.]+)(ms|[dhms])", RegexOptions.IgnoreCase))
+                    Ms += Double.Parse(it.Groups[1].Value, CultureInfo.InvariantCulture) * UnitMs[Array.IndexOf(Units, it.Groups[2].Value.ToLowerInvariant())];
+                return (Int64)Math.Round(x.Contains('-') ? -Ms : Ms);
             }
             catch (Exception)
             {
-                t.Typ = STTokenType.Unknown;
+                return null;
             }
-            return j;
-        }
-
-        private static Int32 SkipDigits(Char[] Text, Int32 j, Boolean Hex)
-        {
-            while (j < Text.Length && (Char.IsDigit(Text[j]) || Text[j] == '_' || (Hex && Uri.IsHexDigit(Text[j]))))
-                j++;
-            return j;
-        }
-
-        // T#1d2h3m4s5ms, fractions allowed (t#1.5s), optional minus after '#'
-        private static Int32 ScanTime(Char[] Text, Int32 j, STToken t)
-        {
-            Boolean Minus = j < Text.Length && Text[j] == '-';
-            Double Ms = 0;
-            if (Minus)
-                j++;
-            while (j < Text.Length && Char.IsDigit(Text[j]))
-            {
-                STToken Num = new STToken();
-                Int32 k = ScanNumber(Text, j, Num);
-                String Unit = new String(Text, k, Math.Min(2, Text.Length - k)).ToLowerInvariant();
-                Int32 Mult = Unit.StartsWith("ms") ? 1 : Unit.StartsWith("d") ? 86400000 : Unit.StartsWith("h") ? 3600000
-                    : Unit.StartsWith("m") ? 60000 : Unit.StartsWith("s") ? 1000 : 0;
-                if (Mult == 0 || Num.Typ == STTokenType.Unknown)
-                {
-                    t.Typ = STTokenType.Unknown;
-                    return k;
-                }
-                Ms += Convert.ToDouble(Num.Value) * Mult;
-                j = k + (Mult == 1 ? 2 : 1);
-                t.Typ = STTokenType.Time;
-            }
-            t.Value = (Int64)Math.Round(Minus ? -Ms : Ms);
-            return j;
         }
     }
 }

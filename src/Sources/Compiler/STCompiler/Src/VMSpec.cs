@@ -54,10 +54,7 @@ namespace CPDev.STComp05
                         Id = Convert.ToByte(it.GetAttribute("id"), 16), Size = Int32.Parse(it.GetAttribute("size")), Kind = it.GetAttribute("kind") };
                 }
                 foreach (XmlElement it in doc.SelectNodes("/VMSPEC/SYS"))
-                {
-                    Int32 Code = Convert.ToInt32(it.GetAttribute("code"), 16);
-                    Spec.SysCodes[it.GetAttribute("name")] = new Byte[] { (Byte)(Code >> 8), (Byte)Code };
-                }
+                    Spec.SysCodes[it.GetAttribute("name")] = Convert.FromHexString(it.GetAttribute("code"));
                 foreach (XmlElement it in doc.SelectNodes("/VMSPEC/FUN"))
                 {
                     Spec.Functions[it.GetAttribute("name")] = new VMFunction { Nazwa = it.GetAttribute("name"),
