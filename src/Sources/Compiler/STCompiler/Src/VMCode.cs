@@ -20,7 +20,6 @@ namespace CPDev.STComp05
 
         public static VMOperand Var(List<STVariable> Path)
         {
-            Path.ForEach(v => v.Used = true);
             return new VMOperand { Path = Path, Typ = Path[Path.Count - 1].Typ, Tekst = String.Join(".", Path.ConvertAll(v => v.Nazwa)) };
         }
 
