@@ -304,6 +304,7 @@ namespace CPDev.STComp05
                     Pou.Vars.Add(Inst);
                     Pou.Uses.Add(Fun);
                 }
+                Inst.Used = true;
                 CallArgs(Inst.Block, new List<STVariable> { Inst }, At);
                 return Fun == null ? null : VMOperand.Var(new List<STVariable> { Inst, Fun.Vars[0] });
             }

@@ -103,12 +103,78 @@ namespace CPDev.STComp05
 
         public Boolean DefineSingleSymbolFromString(ParserArguments Args, String Text, Int32 Source)
         {
-            throw new NotImplementedException();
+            this.Args = Args;
+            return DefineSymbol(new STTokenizer(Args.ScannerFlags).TokenizeSTStream(Text.ToCharArray(), Source).Items, 0);
         }
 
         public Boolean UndefineSymbolFromString(ParserArguments Args, String Text, Int32 Source)
         {
-            throw new NotImplementedException();
+            Args.Symbols.Remove(Text.Trim());
+            return true;
+        }
+
+        // W[From] is the symbol, then optionally := and its value
+        private Boolean DefineSymbol(List<STToken> W, Int32 From)
+        {
+            STToken At = W[Math.Min(From, W.Count - 1)];
+            String Error = W.Count <= From || At.Typ != STTokenType.Identifier || (W.Count > From + 1 && W[From + 1].Tekst != ":=") ?
+                "Invalid symbol definition at '{0}'" : W.Count == From + 2 ? "Symbol '{0}' has no value after ':='" : null;
+            if (Error != null)
+                Args.Report(At, String.Format(Error, At.Tekst), false);
+            else
+                Args.Symbols[At.Tekst] = W.Count > From + 2 ? W.GetRange(From + 2, W.Count - From - 2) : null;
+            return Error == null;
+        }
+
+        // Drops the inactive branches and the pragmas, replaces the symbols by their values, inserts the libraries
+        private List<STToken> Preprocess(List<STToken> Input)
+        {
+            List<STToken> Output = new List<STToken>();
+            Stack<STToken> Open = new Stack<STToken>();      // IFDEF pragmas not closed yet
+            Stack<Boolean> Active = new Stack<Boolean>();    // whether their current branch is compiled
+            for (Int32 i = 0; i < Input.Count; i++)
+            {
+                STToken t = Input[i];
+                List<STToken> Value;
+                Boolean On = !Active.Contains(false);
+                if (t.Typ == STTokenType.Pragma)
+                {
+                    List<STToken> W = new STTokenizer(Args.ScannerFlags).TokenizeSTStream(t.Tekst.ToCharArray(), t.Source).Items;
+                    foreach (STToken w in W)
+                    {
+                        w.Pos = t.Pos;
+                        w.Line = t.Line;
+                        w.Col = t.Col;
+                    }
+                    String Kw = W.Count > 0 ? W[0].Tekst.ToUpperInvariant() : "";
+                    String Name = W.Count > 1 ? W[1].Tekst : "";
+                    if (Kw == "IFDEF" || Kw == "IFNDEF")
+                    {
+                        Open.Push(t);
+                        Active.Push(Args.Symbols.ContainsKey(Name) == (Kw == "IFDEF"));
+                    }
+                    else if ((Kw == "ELSE" || Kw == "ENDIF") && Open.Count == 0)
+                        Args.Report(t, String.Format("'{0}' without 'IFDEF'", Kw), false);
+                    else if (Kw == "ELSE")
+                        Active.Push(!Active.Pop());
+                    else if (Kw == "ENDIF")
+                    {
+                        Open.Pop();
+                        Active.Pop();
+                    }
+                    else if (On && Kw == "DEFINE")
+                        DefineSymbol(W, 1);
+                    else if (On && Kw == "UNDEF")
+                        Args.Symbols.Remove(Name);
+                }
+                else if (On && t.Typ == STTokenType.Identifier && Args.Symbols.TryGetValue(t.Tekst, out Value) && Value != null)
+                    Output.AddRange(Value);
+                else if (On)
+                    Output.Add(t);
+            }
+            foreach (STToken it in Open)
+                Args.Report(it, "'IFDEF' without 'ENDIF'", false);
+            return Output;
         }
 
         /// <summary>
@@ -119,7 +185,7 @@ namespace CPDev.STComp05
             this.Args = Args;
             Args.SourceNames.Add(Args.FileName);
             Args.SourceTexts.Add(Text);
-            T = new STTokenizer(Args.ScannerFlags).TokenizeSTStream(Text.ToCharArray(), 0).Items.FindAll(t => t.Typ != STTokenType.Pragma);
+            T = Preprocess(new STTokenizer(Args.ScannerFlags).TokenizeSTStream(Text.ToCharArray(), 0).Items);
             STToken Last = T.Count > 0 ? T[T.Count - 1] : new STToken { Line = 1, Col = 1 };
             T.Add(Last.With(null, "end of file"));
             T[T.Count - 1].Typ = STTokenType.Operator;
