@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Xml;
 using Xunit;
 
@@ -27,6 +26,10 @@ namespace STComp05.Tests
         [InlineData("Empty symbol", "-D", "A:=1,,B", "x.st")]
         [InlineData("does not start with an identifier", "-D", "1A", "x.st")]
         [InlineData("invalid culture identifier", "--force-lcid", "0x7777", "x.st")]
+        [InlineData("No files to compile", "--force-lcid", "1045", "--lcf", "a.xml")]
+        [InlineData("No files to compile", "--force-lcid", "0x409", "--lcf", "a.xml")]
+        [InlineData("No files to compile", "--force-lcid", "409h", "--lcf", "a.xml")]
+        [InlineData("No files to compile", "--force-lcid", "$409", "--lcf", "a.xml")]
         public void CommandLineErrorsExitWith3(String Message, params String[] Args)
         {
             Assert.Equal(3, Cli.Run(Args));
@@ -34,37 +37,28 @@ namespace STComp05.Tests
             Assert.Contains(Message, Cli.Out);
         }
 
-        [Theory]
-        [InlineData("1045")]
-        [InlineData("0x409")]
-        [InlineData("409h")]
-        [InlineData("$409")]
-        public void ForceLcidAcceptsDecimalAndHexadecimal(String Code)
-        {
-            Assert.Equal(3, Cli.Run("--force-lcid", Code, "--lcf", Cli.Lcf));
-            Assert.Contains("No files to compile", Cli.Out);
-        }
-
         [Fact]
-        public void XmlErrorsReceiveCommandLineError()
+        public void XmlErrorsFileHoldsTheMessages()
         {
-            Assert.Equal(3, Cli.Run("--xml-errors", "cmd.xml", "--bogus"));
+            Assert.Equal(3, Cli.Run("--xml-errors", "e.xml", "--bogus"));
             Assert.Equal("", Cli.Out);
-            XmlDocument Doc = new XmlDocument();
-            Doc.Load(Path.Combine(Cli.Dir, "cmd.xml"));
+            XmlDocument Doc = Cli.Xml("e.xml");
             Assert.Equal(3, Doc.SelectNodes("/CPDEV/COMPILATION/INPUT/PARAMETER").Count);
             Assert.Contains("unknown switch", Doc.SelectSingleNode("/CPDEV/COMPILATION/OUTPUT").InnerText);
+            Assert.Equal(2, Cli.Compile("PROGRAM P x := 1; END_PROGRAM", "--xml-errors", "e.xml"));
+            Assert.NotNull(Cli.Xml("e.xml").SelectSingleNode("//MESSAGES/ERROR[@file='t.st' and @line='1' and @col='11']"));
+            Assert.Equal(0, Cli.Compile("PROGRAM P END_PROGRAM", "--xml-errors", "e.xml"));
+            Assert.NotNull(Cli.Xml("e.xml").SelectSingleNode("//MESSAGES/SUCCESS"));
         }
 
         [Theory]
-        [InlineData("missing.xml", "Could not find file")]
+        [InlineData("missing.xml", "Invalid LCF file: Could not find file")]
         [InlineData("notxml.xml", "Invalid LCF file")]
         public void LcfErrorsExitWith2(String Lcf, String Message)
         {
             Cli.File("notxml.xml", "not xml");
             Assert.Equal(2, Cli.Run("--lcf", Lcf, Cli.File("lcf.st", "PROGRAM P END_PROGRAM")));
-            Assert.Contains(Lcf + ": error: ", Cli.Out);
-            Assert.Contains(Message, Cli.Out);
+            Assert.Contains(Lcf + ": error: " + Message, Cli.Out);
         }
     }
 }

@@ -3,9 +3,7 @@ using System.Globalization;
 
 namespace CPDev.STComp05
 {
-    /// <summary>
-    /// Sets the culture of the compiler's messages
-    /// </summary>
+    /// <summary>Sets the culture of the compiler's messages</summary>
     public class CPDevToSTCompiler05Brigde
     {
         public void SetModuleLCID(Int32 LCID)

@@ -5,18 +5,12 @@ using System.Xml;
 
 namespace CPDev.SADlg
 {
-    /// <summary>
-    /// Settings read from an XML file: &lt;CONFIG&gt;&lt;ITEM name="…" value="…"/&gt;&lt;/CONFIG&gt;
-    /// </summary>
+    /// <summary>Settings read from an XML file: &lt;CONFIG&gt;&lt;ITEM name="…" value="…"/&gt;&lt;/CONFIG&gt;</summary>
     public class ConfigManager
     {
-        /// <summary>
-        /// Read-only settings beside the executable
-        /// </summary>
+        // Read-only settings beside the executable
         public static ConfigManager ROM = new ConfigManager(Path.Combine(AppContext.BaseDirectory, "STComp05.rom.xml"));
-        /// <summary>
-        /// Settings of the user
-        /// </summary>
+        // Settings of the user
         public static ConfigManager DefaultUsr = new ConfigManager(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CPDev", "STComp05.usr.xml"));
 
@@ -44,9 +38,7 @@ namespace CPDev.SADlg
             Items = null;
         }
 
-        /// <summary>
-        /// The value of a setting, null when it is not set
-        /// </summary>
+        // The value of a setting, null when it is not set
         public String GetValue(String Name)
         {
             String Value = null;

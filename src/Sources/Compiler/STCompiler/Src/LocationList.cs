@@ -5,9 +5,7 @@ namespace CPDev.STComp05
 {
     public enum LocationType { Error, Warning }
 
-    /// <summary>
-    /// A message with its place in a source file; Line 0 means no place
-    /// </summary>
+    /// <summary>A message with its place in a source file; Line 0 means no place</summary>
     public class LocationItem
     {
         public LocationType Typ;
@@ -18,9 +16,7 @@ namespace CPDev.STComp05
         public Int32 Col;
     }
 
-    /// <summary>
-    /// Messages of a compilation
-    /// </summary>
+    /// <summary>Messages of a compilation</summary>
     public class LocationList
     {
         public List<LocationItem> Items = new List<LocationItem>();
@@ -37,7 +33,8 @@ namespace CPDev.STComp05
 
         public void AddWarning(String FileName, Int32 Pos, Int32 Line, Int32 Col, String Tekst)
         {
-            Items.Add(new LocationItem { Typ = LocationType.Warning, FileName = FileName, Pos = Pos, Line = Line, Col = Col, Tekst = Tekst });
+            AddError(FileName, Pos, Line, Col, Tekst);
+            Items[Items.Count - 1].Typ = LocationType.Warning;
         }
     }
 }

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 
 namespace CPDev.STComp05
 {
-    /// <summary>
-    /// Statements and expressions: the code of each POU
-    /// </summary>
+    /// <summary>Statements and expressions: the code of each POU</summary>
     public partial class STParser
     {
-        private static readonly String[][] Levels = { new String[] { "OR" }, new String[] { "XOR" }, new String[] { "AND", "&" },
-            new String[] { "=", "<>" }, new String[] { "<", ">", "<=", ">=" }, new String[] { "+", "-" }, new String[] { "*", "/", "MOD" } };
-        private static readonly Dictionary<String, String> Funs = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase) {
-            { "OR", "OR" }, { "XOR", "XOR" }, { "AND", "AND" }, { "&", "AND" }, { "=", "EQ" }, { "<>", "NE" }, { "<", "LT" }, { ">", "GT" },
-            { "<=", "LE" }, { ">=", "GE" }, { "+", "ADD" }, { "-", "SUB" }, { "*", "MUL" }, { "/", "DIV" }, { "MOD", "MOD" } };
+        // Binary operators by precedence, lowest first, each with its LCF function
+        private static readonly String[] Levels = { "OR:OR", "XOR:XOR", "AND:AND &:AND", "=:EQ <>:NE", "<:LT >:GT <=:LE >=:GE", "+:ADD -:SUB", "*:MUL /:DIV MOD:MOD" };
         private InstructionList Code;
         private Stack<String> Loops;   // end labels of the loops that EXIT leaves
 
@@ -22,11 +17,11 @@ namespace CPDev.STComp05
             Code = Pou.fInitCode;
             foreach (STVariable v in Pou.Vars)
             {
-                VMOperand Dst = VMOperand.Var(new List<STVariable> { v });
+                VMOperand Dst = VMOperand.Var(v);
                 if (v.Block != null)
                     Sys("CALB", Dst, VMOperand.Lab(v.Block.Nazwa + "?INIT"));
                 else if (Pou.TypeCat != STTypeCat.Function || v.Section != "VAR_INPUT")
-                    Code.Mcd(Args.VMSpec, Dst, LiteralData(v.Init, v.Typ), v.Init == null ? "0" : v.Init.Tekst);
+                    Code.Mcd(Args.VMSpec, Dst, v.Init, v.Typ);
             }
             Code = Pou.fBodyCode;
             Loops = new Stack<String>();
@@ -100,7 +95,7 @@ namespace CPDev.STComp05
                     P++;
                     End = NewLabel();
                     STToken Vt = T[P];
-                    VMOperand i = Designator(true);
+                    VMOperand i = Designator();
                     Expect(":=");
                     Assign(i, Expr(0), Vt);
                     Expect("TO");
@@ -146,7 +141,7 @@ namespace CPDev.STComp05
                         Call();
                     else
                     {
-                        VMOperand Dst = Designator(true);
+                        VMOperand Dst = Designator();
                         Expect(":=");
                         Assign(Dst, Expr(0), At);
                     }
@@ -178,7 +173,7 @@ namespace CPDev.STComp05
         private void Assign(VMOperand Dst, VMOperand v, STToken At)
         {
             if (Dst.Path[Dst.Path.Count - 1].Constant)
-                throw new STParseError(At, String.Format("Assignment to constant '{0}'", Dst.Tekst));
+                throw new STParseError(At, "Assignment to constant '{0}'", Dst.Tekst);
             Check(v, Dst.Typ, At);
             VMInstruction Last = Code[Code.Count - 1];
             if (Last.Args.Length > 0 && Last.Args[0] == v && v.Path[0] == Pou.Vars[Pou.Vars.Count - 1])
@@ -196,7 +191,7 @@ namespace CPDev.STComp05
             if (v.Literal != null)
             {
                 Dst = Dst ?? Temp(Typ);
-                Code.Mcd(Args.VMSpec, Dst, LiteralData(v.Literal, Typ), v.Tekst);
+                Code.Mcd(Args.VMSpec, Dst, v.Literal, Typ);
             }
             else if (Dst != null)
                 Sys("MEMCP", Dst, v, VMOperand.Num(Typ.Size, 2));
@@ -208,11 +203,9 @@ namespace CPDev.STComp05
             if (Level == Levels.Length)
                 return Unary();
             VMOperand a = Expr(Level + 1);
-            while (Array.Exists(Levels[Level], Is))
-            {
-                STToken Op = T[P++];
-                a = Apply(Funs[Op.Tekst], Op, a, Expr(Level + 1));
-            }
+            String Op;
+            while ((Op = Array.Find(Levels[Level].Split(' '), it => Is(it.Split(':')[0]))) != null)
+                a = Apply(Op.Split(':')[1], T[P++], a, Expr(Level + 1));
             return a;
         }
 
@@ -246,8 +239,8 @@ namespace CPDev.STComp05
             else if (t.Typ != STTokenType.Integer && t.Typ != STTokenType.Real && t.Typ != STTokenType.Time)
             {
                 if (T[Math.Min(P + 1, T.Count - 1)].Tekst != "(")
-                    return Designator(true);
-                return Call() ?? throw new STParseError(t, String.Format("'{0}' is not a value", t.Tekst));
+                    return Designator();
+                return Call() ?? throw new STParseError(t, "'{0}' is not a value", t.Tekst);
             }
             P++;
             return new VMOperand { Literal = t, Tekst = t.Tekst };
@@ -259,7 +252,7 @@ namespace CPDev.STComp05
             STToken At = T[P];
             VMOperand v = Unary();
             if (v.Literal == null)
-                throw new STParseError(At, String.Format("Literal expected but '{0}' found", At.Tekst));
+                throw new STParseError(At, "Literal expected but '{0}' found", At.Tekst);
             return v;
         }
 
@@ -269,24 +262,24 @@ namespace CPDev.STComp05
             return new VMOperand { Literal = v.Literal.With(Value, "-" + v.Tekst), Tekst = "-" + v.Tekst };
         }
 
-        private VMOperand Designator(Boolean Value)
+        private VMOperand Designator()
         {
-            STToken At = T[P];
-            String Name = Ident();
+            STToken At = Ident();
+            String Name = At.Tekst;
             STVariable v = Pou.Vars.Find(it => Same(it.Nazwa, Name)) ?? (Pou.TypeCat == STTypeCat.Program ? FindGlobal(Name) : null);
             List<STVariable> Path = new List<STVariable> { v };
             while (v != null && Accept("."))
             {
-                Name = Ident();
+                Name = Ident().Tekst;
                 v = v.Block == null ? null : v.Block.Vars.Find(it => Same(it.Nazwa, Name));
                 Path.Add(v);
             }
             if (v == null)
-                throw new STParseError(At, String.Format("Undeclared identifier '{0}'", Name));
-            if (Value && v.Typ == null)
-                throw new STParseError(At, String.Format("'{0}' is not a value", Name));
+                throw new STParseError(At, "Undeclared identifier '{0}'", Name);
+            if (v.Typ == null)
+                throw new STParseError(At, "'{0}' is not a value", Name);
             Path.ForEach(it => it.Used = true);
-            return VMOperand.Var(Path);
+            return VMOperand.Var(Path.ToArray());
         }
 
         // A call of a function block instance, a function, an LCF function or a conversion S_TO_T
@@ -305,10 +298,10 @@ namespace CPDev.STComp05
                     Pou.Uses.Add(Fun);
                 }
                 Inst.Used = true;
-                CallArgs(Inst.Block, new List<STVariable> { Inst }, At);
-                return Fun == null ? null : VMOperand.Var(new List<STVariable> { Inst, Fun.Vars[0] });
+                CallArgs(Inst.Block, Inst, At);
+                return Fun == null ? null : VMOperand.Var(Inst, Fun.Vars[0]);
             }
-            String Name = Ident();
+            String Name = Ident().Tekst;
             List<VMOperand> a = new List<VMOperand>();
             Expect("(");
             do
@@ -329,9 +322,9 @@ namespace CPDev.STComp05
                 return r;
             }
             if (!Args.VMSpec.Functions.TryGetValue(Name, out f))
-                throw new STParseError(At, String.Format("Undeclared identifier '{0}'", Name));
+                throw new STParseError(At, "Undeclared identifier '{0}'", Name);
             if (a.Count < f.Args || (f.Args == 1 && a.Count > 1))
-                throw new STParseError(At, String.Format("Wrong number of parameters in call of '{0}'", Name));
+                throw new STParseError(At, "Wrong number of parameters in call of '{0}'", Name);
             VMOperand Result = f.Args == 1 ? Apply(Name, At, a[0]) : a[0];
             for (Int32 k = 1; k < a.Count; k++)
                 Result = Apply(Name, At, Result, a[k]);
@@ -339,7 +332,7 @@ namespace CPDev.STComp05
         }
 
         // (IN := e, PT := e, Q => v) or positional (e, e); outputs are copied after the call
-        private void CallArgs(STPou Block, List<STVariable> Base, STToken At)
+        private void CallArgs(STPou Block, STVariable Base, STToken At)
         {
             List<STVariable> Inputs = Block.Vars.FindAll(it => it.Section == "VAR_INPUT");
             List<STVariable> Given = new List<STVariable>();
@@ -354,18 +347,16 @@ namespace CPDev.STComp05
                 String Op = T[Math.Min(P + 1, T.Count - 1)].Tekst;
                 if (Op == ":=" || Op == "=>")
                 {
-                    String Name = Ident();
+                    String Name = Ident().Tekst;
                     P++;
                     Par = Block.Vars.Find(it => Same(it.Nazwa, Name) && it.Section == (Op == ":=" ? "VAR_INPUT" : "VAR_OUTPUT"));
-                    if (Par == null)
-                        throw new STParseError(Pt, String.Format("'{0}' is not a parameter of '{1}'", Name, Block.Nazwa));
                 }
                 if (Par == null)
-                    throw new STParseError(Pt, String.Format("Too many parameters in call of '{0}'", At.Tekst));
-                VMOperand Src = VMOperand.Var(new List<STVariable>(Base) { Par });
+                    throw new STParseError(Pt, "'{0}' is not a parameter of '{1}'", Pt.Tekst, Block.Nazwa);
+                VMOperand Src = VMOperand.Var(Base, Par);
                 if (Op == "=>")
                 {
-                    VMOperand Dst = Designator(true);
+                    VMOperand Dst = Designator();
                     Outputs.Add(() => Assign(Dst, Src, Pt));
                 }
                 else
@@ -377,7 +368,7 @@ namespace CPDev.STComp05
             foreach (STVariable it in Inputs)
             {
                 if (!Given.Contains(it) && ((Args.CompilerFlags & 0x800) == 0 || Block.TypeCat == STTypeCat.Function))
-                    throw new STParseError(At, String.Format("Missing parameter '{0}' in call of '{1}'", it.Nazwa, At.Tekst));
+                    throw new STParseError(At, "Missing parameter '{0}' in call of '{1}'", it.Nazwa, At.Tekst);
             }
             Sys("CALB", VMOperand.Var(Base), VMOperand.Lab(Block.Nazwa + "?CODE"));
             Outputs.ForEach(it => it());
@@ -388,17 +379,17 @@ namespace CPDev.STComp05
         {
             VMFunction f;
             if (!Args.VMSpec.Functions.TryGetValue(Name, out f))
-                throw new STParseError(At, String.Format("'{0}' is not defined by the virtual machine", Name));
+                throw new STParseError(At, "'{0}' is not defined by the virtual machine", Name);
             VMType Typ = Ops[0].Typ ?? Ops[Ops.Length - 1].Typ ?? DefaultType(Ops[0].Literal);
             if (Array.IndexOf(f.Kinds, Typ.Kind) < 0)
-                throw new STParseError(At, String.Format("'{0}' is not defined for '{1}' by the virtual machine", f.Nazwa, Typ.Nazwa));
+                throw new STParseError(At, "'{0}' is not defined for '{1}' by the virtual machine", f.Nazwa, Typ.Nazwa);
             VMOperand[] a = new VMOperand[Ops.Length + 1];
             for (Int32 i = 0; i < Ops.Length; i++)
             {
                 Check(Ops[i], Typ, At);
                 a[i + 1] = Load(Ops[i], Typ, null);
             }
-            a[0] = Temp(f.Result != null ? Args.VMSpec.Types[f.Result] : Typ);
+            a[0] = Temp(f.Result != "" ? Args.VMSpec.Types[f.Result] : Typ);
             Code.Add(new VMInstruction { Mnemonic = f.Nazwa + "." + Typ.Nazwa, Code = new Byte[] { f.Group, Typ.Id }, Args = a });
             return a[0];
         }
@@ -407,7 +398,7 @@ namespace CPDev.STComp05
         {
             VMType Has = v.Typ ?? DefaultType(v.Literal);
             if (v.Typ != null ? v.Typ != Typ : Has.Kind != Typ.Kind && !(v.Literal.Typ == STTokenType.Integer && "UINT BIT REAL".Contains(Typ.Kind)))
-                throw new STParseError(At, String.Format("Type mismatch: '{0}' and '{1}'", Typ.Nazwa, Has.Nazwa));
+                throw new STParseError(At, "Type mismatch: '{0}' and '{1}'", Typ.Nazwa, Has.Nazwa);
         }
 
         // The type of a literal alone
@@ -416,9 +407,7 @@ namespace CPDev.STComp05
             return Args.VMSpec.Types[Lit.Typ == STTokenType.Integer ? "INT" : Lit.Typ == STTokenType.Real ? "REAL" : Lit.Typ == STTokenType.Time ? "TIME" : "BOOL"];
         }
 
-        /// <summary>
-        /// The bytes of a literal (zero when null) in a type of the virtual machine
-        /// </summary>
+        // The bytes of a literal (zero when null) in a type of the virtual machine
         public static Byte[] LiteralData(STToken Lit, VMType Typ)
         {
             Object Value = Lit == null ? 0L : Lit.Value;
@@ -431,7 +420,7 @@ namespace CPDev.STComp05
         {
             STVariable v = new STVariable { Nazwa = "?T" + ++Pou.Counter, Typ = Typ, Section = "VAR" };
             Pou.Vars.Add(v);
-            return VMOperand.Var(new List<STVariable> { v });
+            return VMOperand.Var(v);
         }
 
         private String NewLabel()
@@ -460,15 +449,15 @@ namespace CPDev.STComp05
         private STToken Expect(String Text)
         {
             if (!Is(Text))
-                throw new STParseError(T[P], String.Format("'{0}' expected but '{1}' found", Text, T[P].Tekst));
+                throw new STParseError(T[P], "'{0}' expected but '{1}' found", Text, T[P].Tekst);
             return T[P++];
         }
 
-        private String Ident()
+        private STToken Ident()
         {
             if (T[P].Typ != STTokenType.Identifier)
-                throw new STParseError(T[P], String.Format("Identifier expected but '{0}' found", T[P].Tekst));
-            return T[P++].Tekst;
+                throw new STParseError(T[P], "Identifier expected but '{0}' found", T[P].Tekst);
+            return T[P++];
         }
     }
 }

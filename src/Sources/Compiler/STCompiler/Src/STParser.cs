@@ -1,25 +1,25 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml;
+using CPDev.SADlg;
 
 namespace CPDev.STComp05
 {
-    /// <summary>
-    /// A compilation error at a token (null: at the current token)
-    /// </summary>
+    /// <summary>A compilation error at a token (null: at the current token)</summary>
     public class STParseError : Exception
     {
         public STToken Token;
 
-        public STParseError(STToken Token, String Message) : base(Message)
+        public STParseError(STToken Token, String Format, params Object[] Args) : base(String.Format(Format, Args))
         {
             this.Token = Token;
         }
     }
 
-    /// <summary>
-    /// The ST compiler: symbols, preprocessor, declarations and optimisation
-    /// </summary>
+    /// <summary>The ST compiler: symbols, preprocessor, declarations and optimisation</summary>
     public partial class STParser
     {
         public const Int32 CompilerVersion = 0x00060000;
@@ -29,9 +29,7 @@ namespace CPDev.STComp05
         private Int32 P;
         private STPou Pou;           // the POU being compiled; null for VAR_GLOBAL
 
-        /// <summary>
-        /// Everything a compilation reads and produces
-        /// </summary>
+        /// <summary>Everything a compilation reads and produces</summary>
         public class ParserArguments
         {
             public LocationList Errors = new LocationList();
@@ -47,9 +45,7 @@ namespace CPDev.STComp05
             public List<String> SourceNames = new List<String>();
             public List<String> SourceTexts = new List<String>();
 
-            /// <summary>
-            /// Adds a message at a token; without a token at the compiled file
-            /// </summary>
+            // Adds a message at a token; without a token at the compiled file
             public void Report(STToken At, String Text, Boolean Warning)
             {
                 String File = At == null ? FileName : At.Source >= 0 ? SourceNames[At.Source] : "command line";
@@ -62,31 +58,19 @@ namespace CPDev.STComp05
             }
         }
 
-        /// <summary>
-        /// Splits "A:=10,B,C:='x y'" at the commas outside quotes
-        /// </summary>
+        // Splits "A:=10,B,C:='x y'" at the commas outside quotes; each item starts with an identifier
         public static Boolean ParseDefineSymbolsFromString(String Text, List<String> Symbols, out String ErrorInfo)
         {
             ErrorInfo = null;
-            Boolean Quoted = false;
-            Int32 Start = 0;
-            for (Int32 i = 0; i <= Text.Length; i++)
+            foreach (String it in Regex.Split(Text, ",(?=(?:[^']*'[^']*')*[^']*$)"))
             {
-                if (i < Text.Length && Text[i] == '$' && Quoted)
-                    i++;
-                else if (i < Text.Length && Text[i] == '\'')
-                    Quoted = !Quoted;
-                if (i < Text.Length && (Quoted || Text[i] != ','))
-                    continue;
-                String Item = Text.Substring(Start, Math.Min(i, Text.Length) - Start).Trim();
-                if (Item.Length == 0)
-                    ErrorInfo = String.Format("Empty symbol in the definition '{0}'", Text);
-                else if (!Char.IsLetter(Item[0]) && Item[0] != '_')
-                    ErrorInfo = String.Format("Symbol definition '{0}' does not start with an identifier", Item);
-                if (ErrorInfo != null)
+                if (!Regex.IsMatch(it, @"^\s*[A-Za-z_]"))
+                {
+                    ErrorInfo = it.Trim() == "" ? String.Format("Empty symbol in the definition '{0}'", Text)
+                        : String.Format("Symbol definition '{0}' does not start with an identifier", it);
                     return false;
-                Symbols.Add(Item);
-                Start = i + 1;
+                }
+                Symbols.Add(it.Trim());
             }
             return true;
         }
@@ -166,6 +150,8 @@ namespace CPDev.STComp05
                         DefineSymbol(W, 1);
                     else if (On && Kw == "UNDEF")
                         Args.Symbols.Remove(Name);
+                    else if (On && Kw == "IMPORT")
+                        Guard(null, () => Input.InsertRange(i + 1, Import(t, W.Count > 1 ? W[1].Value as String ?? "" : "")));
                 }
                 else if (On && t.Typ == STTokenType.Identifier && Args.Symbols.TryGetValue(t.Tekst, out Value) && Value != null)
                     Output.AddRange(Value);
@@ -177,9 +163,7 @@ namespace CPDev.STComp05
             return Output;
         }
 
-        /// <summary>
-        /// Tokenizes and preprocesses the text, then compiles all declarations, then all bodies
-        /// </summary>
+        // Tokenizes and preprocesses the text, then compiles all declarations, then all bodies
         public Boolean DoCompilationProcess(ParserArguments Args, String Text)
         {
             this.Args = Args;
@@ -210,9 +194,7 @@ namespace CPDev.STComp05
             return !Args.Errors.HasErrors();
         }
 
-        /// <summary>
-        /// Removes the function blocks and functions that no POU uses
-        /// </summary>
+        // Removes the function blocks and functions that no POU uses
         public Boolean RemoveUnusedTypes(ParserArguments Args, out Boolean Found)
         {
             List<STPou> Used = new List<STPou>();
@@ -251,6 +233,28 @@ namespace CPDev.STComp05
             }
         }
 
+        // The POUs of a library's CODE for this compilation's capability, each a source of its own; the file is
+        // looked for as written, beside the compiled file, then in the LibDir setting
+        private List<STToken> Import(STToken At, String Name)
+        {
+            String LibDir = ConfigManager.DefaultUsr.GetValue("LibDir") ?? ConfigManager.ROM.GetValue("LibDir") ?? "";
+            Name = new String[] { Name, Path.Combine(Path.GetDirectoryName(Args.FileName), Name), Path.Combine(LibDir, Name) }.FirstOrDefault(File.Exists) ?? Name;
+            XmlDocument Doc = STUtils.LoadXml(Name, Args.Errors);
+            List<STToken> Tokens = new List<STToken>();
+            if (Doc == null)
+                return Tokens;
+            XmlNode Code = Doc.SelectSingleNode(String.Format("/CPDEV/LIBRARY/CODE[@capability='{0:X}']", Args.CompilerFlags & 0x4080));
+            if (Code == null)
+                throw new STParseError(At, "Library '{0}' has no code for capability {1:X}", Name, Args.CompilerFlags & 0x4080);
+            foreach (XmlNode it in Code.SelectNodes("POU"))
+            {
+                Args.SourceNames.Add(Name);
+                Args.SourceTexts.Add(it.InnerText);
+                Tokens.AddRange(new STTokenizer(Args.ScannerFlags).TokenizeSTStream(it.InnerText.ToCharArray(), Args.SourceNames.Count - 1).Items);
+            }
+            return Tokens;
+        }
+
         // Pass 0: a VAR_GLOBAL section, or a POU with its END_ keyword found
         private void Split()
         {
@@ -263,19 +267,19 @@ namespace CPDev.STComp05
                 if (Array.IndexOf(TopKeywords, Kw) < 0)
                 {
                     Next = T.FindIndex(P + 1, t => Array.IndexOf(TopKeywords, t.Tekst.ToUpperInvariant()) >= 0);
-                    throw new STParseError(Start, String.Format("'PROGRAM' expected but '{0}' found", Start.Tekst));
+                    throw new STParseError(Start, "'PROGRAM' expected but '{0}' found", Start.Tekst);
                 }
                 if (End < 0)
-                    throw new STParseError(Start, String.Format("'{0}' expected but end of file found", Kw == "VAR_GLOBAL" ? "END_VAR" : "END_" + Kw));
+                    throw new STParseError(Start, "'{0}' expected but end of file found", Kw == "VAR_GLOBAL" ? "END_VAR" : "END_" + Kw);
                 if (Kw == "VAR_GLOBAL")
                 {
                     VarSection();
                     return;
                 }
                 P++;
-                STToken Name = T[P];
+                STToken Name = Ident();
                 STPou New = new STPou { Token = Start, TypeCat = Kw == "PROGRAM" ? STTypeCat.Program : Kw == "FUNCTION" ?
-                    STTypeCat.Function : STTypeCat.FunctionBlock, Nazwa = Ident(), End = End, EndToken = T[End], DeclStart = P };
+                    STTypeCat.Function : STTypeCat.FunctionBlock, Nazwa = Name.Tekst, EndToken = T[End], DeclStart = P };
                 if (New.TypeCat == STTypeCat.Function)
                     New.Vars.Add(new STVariable { Nazwa = New.Nazwa, Token = Name, Section = "VAR", Used = true });
                 Declare(Args.GlobalRoot.Lista, New, Name);
@@ -292,9 +296,9 @@ namespace CPDev.STComp05
             if (Pou.TypeCat == STTypeCat.Function)
             {
                 Expect(":");
-                STToken At = T[P];
-                if (!Args.VMSpec.Types.TryGetValue(Ident(), out Pou.Vars[0].Typ))
-                    throw new STParseError(At, String.Format("Unknown type '{0}'", At.Tekst));
+                STToken At = Ident();
+                if (!Args.VMSpec.Types.TryGetValue(At.Tekst, out Pou.Vars[0].Typ))
+                    throw new STParseError(At, "Unknown type '{0}'", At.Tekst);
             }
             while (T[P].Tekst.StartsWith("VAR", StringComparison.OrdinalIgnoreCase))
                 VarSection();
@@ -310,24 +314,21 @@ namespace CPDev.STComp05
             if (Array.IndexOf(new String[] { "VAR", "VAR_INPUT", "VAR_OUTPUT", "VAR_TEMP", "VAR_EXTERNAL", "VAR_GLOBAL" }, Section) < 0
                 || (Section == "VAR_EXTERNAL" && Pou.TypeCat != STTypeCat.Program)
                 || (Global && Pou != null && (Pou.TypeCat != STTypeCat.Program || (Args.CompilerFlags & 0x400) == 0)))
-                throw new STParseError(At, String.Format("'{0}' is not allowed in '{1}'", At.Tekst, Pou.Nazwa));
+                throw new STParseError(At, "'{0}' is not allowed in '{1}'", At.Tekst, Pou.Nazwa);
             while (!Accept("END_VAR"))
             {
-                List<STToken> Names = new List<STToken> { T[P] };
-                Ident();
-                while (Accept(","))
-                {
-                    Names.Add(T[P]);
-                    Ident();
-                }
+                List<STToken> Names = new List<STToken>();
+                do
+                    Names.Add(Ident());
+                while (Accept(","));
                 Expect(":");
-                STToken TypeTok = T[P];
-                String TypeName = Ident();
+                STToken TypeTok = Ident();
+                String TypeName = TypeTok.Tekst;
                 VMType Typ;
                 Args.VMSpec.Types.TryGetValue(TypeName, out Typ);
                 STPou Block = Global ? null : (STPou)Args.GlobalRoot.Lista.Find(it => it.TypeCat == STTypeCat.FunctionBlock && Same(it.Nazwa, TypeName));
                 if (Typ == null && Block == null)
-                    throw new STParseError(TypeTok, String.Format("Unknown type '{0}'", TypeName));
+                    throw new STParseError(TypeTok, "Unknown type '{0}'", TypeName);
                 STToken Init = null;
                 if (Typ != null && Accept(":="))
                 {
@@ -341,7 +342,7 @@ namespace CPDev.STComp05
                 {
                     STVariable g = FindGlobal(n.Tekst);
                     if (Section == "VAR_EXTERNAL" && (g == null || g.Typ != Typ))
-                        throw new STParseError(n, String.Format("Global variable '{0} : {1}' is not declared", n.Tekst, TypeName));
+                        throw new STParseError(n, "Global variable '{0} : {1}' is not declared", n.Tekst, TypeName);
                     STVariable v = new STVariable { Nazwa = n.Tekst, Token = n, Typ = Typ, Block = Block, Section = Section, Constant = ReadOnly, Init = Init };
                     if (Global)
                         Declare(Args.GlobalRoot.Lista, v, n);
@@ -356,7 +357,7 @@ namespace CPDev.STComp05
         private static void Declare<TId>(List<TId> Scope, TId Id, STToken At) where TId : STIdentifier
         {
             if (Scope.Exists(it => Same(it.Nazwa, Id.Nazwa)))
-                throw new STParseError(At, String.Format("Duplicate identifier '{0}'", Id.Nazwa));
+                throw new STParseError(At, "Duplicate identifier '{0}'", Id.Nazwa);
             Scope.Add(Id);
         }
 

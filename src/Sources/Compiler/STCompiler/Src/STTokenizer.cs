@@ -7,9 +7,7 @@ namespace CPDev.STComp05
 {
     public enum STTokenType { Identifier, Integer, Real, Time, String, Operator, Comma, Semicolon, Pragma, Unknown }
 
-    /// <summary>
-    /// A token of ST text. Value: Int64 for Integer, Double for Real, Int64 milliseconds for Time, the text for String
-    /// </summary>
+    /// <summary>A token of ST text. Value: Int64 for Integer, Double for Real, Int64 milliseconds for Time, the text for String</summary>
     public class STToken
     {
         public STTokenType Typ;
@@ -29,9 +27,7 @@ namespace CPDev.STComp05
         }
     }
 
-    /// <summary>
-    /// Tokens with a cursor
-    /// </summary>
+    /// <summary>Tokens with a cursor</summary>
     public class TokenList
     {
         public List<STToken> Items = new List<STToken>();
@@ -55,36 +51,34 @@ namespace CPDev.STComp05
         }
     }
 
-    /// <summary>
-    /// Splits ST text into tokens
-    /// </summary>
+    /// <summary>Splits ST text into tokens</summary>
     public class STTokenizer
     {
-        // A group per token type, named as in STTokenType
-        private static readonly Regex Lexer = new Regex(@"\G(?:(?<Time>(?i:TIME|T)#-?(?:[\d_.]+(?i:ms|[dhms]))+)|(?<Identifier>[A-Za-z_]\w*)" +
-            @"|(?<Real>\d[\d_]*\.\d[\d_]*(?:[Ee][+-]?\d+)?)|(?<Integer>\d[\d_]*(?:#[\dA-Fa-f_]+)?)|(?<String>'(?:\$.|[^'$])*')" +
-            @"|(?<Operator>:=|=>|<=|>=|<>|\*\*|\.\.|[-()\[\]+*/=<>&.:#])|(?<Comma>,)|(?<Semicolon>;))", RegexOptions.Singleline);
+        // A group per token type, named as in STTokenType; Skip: white space and comments (%C is a comment's text)
+        private const String Pattern = @"\G(?:(?<Skip>\s+|\(\*(?!\$)%C\*\)%S)|(?<Pragma>\(\*\$(?<Text>%C)\*\))|(?<Unknown>\(\*.*)" +
+            @"|(?<Time>(?i:TIME|T)#-?(?:[\d_.]+(?i:ms|[dhms]))+)|(?<Identifier>[A-Za-z_]\w*)|(?<Real>\d[\d_]*\.\d[\d_]*(?:[Ee][+-]?\d+)?)" +
+            @"|(?<Integer>\d[\d_]*(?:#[\dA-Fa-f_]+)?)|(?<String>'(?:\$.|[^'$])*')|(?<Operator>:=|=>|<=|>=|<>|\*\*|\.\.|[-()\[\]+*/=<>&.:#])" +
+            @"|(?<Comma>,)|(?<Semicolon>;)|(?<Unknown>.))";
         private static readonly String[] Units = { "ms", "s", "m", "h", "d" };
         private static readonly Int64[] UnitMs = { 1, 1000, 60000, 3600000, 86400000 };
         private Int32 Flags;
+        private Regex Lexer;
 
         public STTokenizer(Int32 ScannerFlags)
         {
             Flags = ScannerFlags;
+            Lexer = new Regex(Pattern.Replace("%S", (Flags & 0x10) != 0 ? "|//[^\n]*" : "").Replace("%C", (Flags & 0x20) != 0 ?
+                @"(?>\(\*(?<d>)|\*\)(?<-d>)|(?!\(\*|\*\)).)*(?(d)(?!))" : ".*?"), RegexOptions.Singleline);
         }
 
         public TokenList TokenizeSTStream(Char[] Text, Int32 Source)
         {
             TokenList Result = new TokenList();
             String s = new String(Text);
-            Int32 i = 0, Last = 0, Line = 1, LineStart = 0;
-            while (true)
+            Int32 Last = 0, Line = 1, LineStart = 0;
+            for (Match m = Lexer.Match(s); m.Success; m = m.NextMatch())
             {
-                while (i < s.Length && Char.IsWhiteSpace(s[i]))
-                    i++;
-                if (i >= s.Length)
-                    return Result;
-                for (; Last < i; Last++)
+                for (; Last < m.Index; Last++)
                 {
                     if (s[Last] == '\n')
                     {
@@ -92,54 +86,22 @@ namespace CPDev.STComp05
                         LineStart = Last + 1;
                     }
                 }
-                STToken t = new STToken { Typ = STTokenType.Unknown, Pos = i, Line = Line, Col = i - LineStart + 1, Source = Source };
-                Int32 j = i + 1, Depth;
-                Match m = Lexer.Match(s, i);
-                if (String.CompareOrdinal(s, i, "//", 0, 2) == 0 && (Flags & 0x10) != 0)
+                STToken t = new STToken { Tekst = m.Value, Pos = m.Index, Line = Line, Col = m.Index - LineStart + 1, Source = Source };
+                for (STTokenType Typ = STTokenType.Identifier; Typ <= STTokenType.Unknown; Typ++)
                 {
-                    i = s.IndexOf('\n', i) < 0 ? s.Length : s.IndexOf('\n', i);
-                    continue;
+                    if (m.Groups[Typ.ToString()].Success)
+                        t.Typ = Typ == STTokenType.Semicolon && (Flags & 0x02) != 0 ? STTokenType.Comma : Typ;
                 }
-                if (String.CompareOrdinal(s, i, "(*", 0, 2) == 0)
-                {
-                    // (* comment *), nested when enabled; (*$ pragma *)
-                    for (j = i + 2, Depth = 1; Depth > 0 && j < s.Length; j++)
-                    {
-                        Int32 d = String.CompareOrdinal(s, j, "*)", 0, 2) == 0 ? -1 : String.CompareOrdinal(s, j, "(*", 0, 2) == 0 && (Flags & 0x20) != 0 ? 1 : 0;
-                        Depth += d;
-                        if (d != 0)
-                            j++;
-                    }
-                    if (Depth == 0 && s[i + 2] != '$')
-                    {
-                        i = j;
-                        continue;
-                    }
-                    if (Depth == 0)
-                    {
-                        t.Typ = STTokenType.Pragma;
-                        t.Tekst = s.Substring(i + 3, j - i - 5);
-                    }
-                }
-                else if (m.Success)
-                {
-                    j = i + m.Length;
-                    for (STTokenType Typ = STTokenType.Identifier; Typ <= STTokenType.Semicolon; Typ++)
-                    {
-                        if (m.Groups[Typ.ToString()].Success)
-                            t.Typ = Typ == STTokenType.Semicolon && (Flags & 0x02) != 0 ? STTokenType.Comma : Typ;
-                    }
-                    if (t.Typ == STTokenType.Identifier && (Flags & 0x80) != 0)
-                        t.Tekst = m.Value.ToUpperInvariant();
-                    if (t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator)
-                        t.Value = LiteralValue(t.Typ, m.Value.Replace("_", ""));
-                    if (t.Value == null && t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator)
-                        t.Typ = STTokenType.Unknown;
-                }
-                t.Tekst = t.Tekst ?? s.Substring(i, j - i);
-                Result.Items.Add(t);
-                i = j;
+                if (t.Typ == STTokenType.Identifier && (Flags & 0x80) != 0)
+                    t.Tekst = m.Value.ToUpperInvariant();
+                if (t.Typ == STTokenType.Pragma)
+                    t.Tekst = m.Groups["Text"].Value;
+                if (t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator && (t.Value = LiteralValue(t.Typ, m.Value.Replace("_", ""))) == null)
+                    t.Typ = STTokenType.Unknown;
+                if (!m.Groups["Skip"].Success)
+                    Result.Items.Add(t);
             }
+            return Result;
         }
 
         // The value of a literal, null when it is not valid

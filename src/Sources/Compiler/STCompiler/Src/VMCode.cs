@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace CPDev.STComp05
 {
@@ -18,9 +19,9 @@ namespace CPDev.STComp05
         public VMType Typ;
         public STToken Literal;
 
-        public static VMOperand Var(List<STVariable> Path)
+        public static VMOperand Var(params STVariable[] Path)
         {
-            return new VMOperand { Path = Path, Typ = Path[Path.Count - 1].Typ, Tekst = String.Join(".", Path.ConvertAll(v => v.Nazwa)) };
+            return new VMOperand { Path = new List<STVariable>(Path), Typ = Path[Path.Length - 1].Typ, Tekst = String.Join(".", Path.Select(v => v.Nazwa)) };
         }
 
         public static VMOperand Lab(String Name)
@@ -34,9 +35,7 @@ namespace CPDev.STComp05
         }
     }
 
-    /// <summary>
-    /// An instruction; without Mnemonic a line of the listing only: a label, or the place of a statement (Source)
-    /// </summary>
+    /// <summary>An instruction; without Mnemonic a line of the listing only: a label, or the place of a statement (Source)</summary>
     public class VMInstruction
     {
         public String Mnemonic;
@@ -62,12 +61,15 @@ namespace CPDev.STComp05
     {
         public void Sys(VMSpecification Spec, String Name, params VMOperand[] Args)
         {
-            Add(new VMInstruction { Mnemonic = Name, Code = Spec.SysCode(Name), Args = Args });
+            if (!Spec.SysCodes.ContainsKey(Name))
+                throw new STParseError(null, "'{0}' is not defined by the virtual machine", Name);
+            Add(new VMInstruction { Mnemonic = Name, Code = Spec.SysCodes[Name], Args = Args });
         }
 
-        public void Mcd(VMSpecification Spec, VMOperand Dst, Byte[] Data, String Tekst)
+        // MCD Dst, n, the bytes of the literal (zero when null)
+        public void Mcd(VMSpecification Spec, VMOperand Dst, STToken Lit, VMType Typ)
         {
-            Sys(Spec, "MCD", Dst, VMOperand.Num(Data.Length, 1), new VMOperand { Size = Data.Length, Data = Data, Tekst = Tekst });
+            Sys(Spec, "MCD", Dst, VMOperand.Num(Typ.Size, 1), new VMOperand { Size = Typ.Size, Data = STParser.LiteralData(Lit, Typ), Tekst = Lit == null ? "0" : Lit.Tekst });
         }
 
         public void PutLabel(String Name)
@@ -76,9 +78,7 @@ namespace CPDev.STComp05
         }
     }
 
-    /// <summary>
-    /// The used part of the code memory
-    /// </summary>
+    /// <summary>The used part of the code memory</summary>
     public class CodeAllocator
     {
         public Int32 Low;
@@ -95,9 +95,7 @@ namespace CPDev.STComp05
         }
     }
 
-    /// <summary>
-    /// The code memory
-    /// </summary>
+    /// <summary>The code memory</summary>
     public class CodeBlock
     {
         public Byte[] Memory = new Byte[0x10000];

@@ -6,15 +6,11 @@ using System.Xml;
 
 namespace CPDev.STComp05
 {
-    /// <summary>
-    /// What the debug file holds besides the variables
-    /// </summary>
+    /// <summary>What the debug file holds besides the variables</summary>
     [Flags]
     public enum DebugContents { NoVMASMCode = 1, SourceInfo = 4, SourceContents = 8 }
 
-    /// <summary>
-    /// Lays out the data, writes the start-up code and assembles the code of every POU
-    /// </summary>
+    /// <summary>Lays out the data, writes the start-up code and assembles the code of every POU</summary>
     public class VMCodeGenerator
     {
         public Int32 VMCodeGenFlags;
@@ -34,9 +30,7 @@ namespace CPDev.STComp05
             VMCodeGenFlags = Flags;
         }
 
-        /// <summary>
-        /// Lays out the data, then assembles the start-up code and every POU in two passes
-        /// </summary>
+        // Lays out the data, then assembles the start-up code and every POU in two passes
         public Boolean BeginGenerateCode(STParser.ParserArguments Args)
         {
             this.Args = Args;
@@ -52,7 +46,7 @@ namespace CPDev.STComp05
                     if (g.Used || (VMCodeGenFlags & 0x04) != 0)
                     {
                         DataSize = Place(g, DataSize, (Args.CompilerFlags & 0x08) == 0);
-                        Code.Mcd(Spec, VMOperand.Var(new List<STVariable> { g }), STParser.LiteralData(g.Init, g.Typ), g.Init == null ? "0" : g.Init.Tekst);
+                        Code.Mcd(Spec, VMOperand.Var(g), g.Init, g.Typ);
                     }
                 }
                 foreach (STPou it in Pous)
@@ -95,18 +89,7 @@ namespace CPDev.STComp05
                     Labels[it.Label] = it.Address;
                 CodeAlloc.High += it.Size;
             }
-            CodeBlock.Memory = new Byte[CodeAlloc.High];
-            foreach (VMInstruction it in Code)
-            {
-                if (it.Code != null)
-                    it.Code.CopyTo(CodeBlock.Memory, it.Address);
-                Int32 Addr = it.Address + 2;
-                foreach (VMOperand op in it.Args)
-                {
-                    Bytes(op).CopyTo(CodeBlock.Memory, Addr);
-                    Addr += op.Size;
-                }
-            }
+            CodeBlock.Memory = Code.SelectMany(it => it.Args.Select(Bytes).Prepend(it.Code ?? new Byte[0]).SelectMany(b => b)).ToArray();
             return true;
         }
 
@@ -114,7 +97,7 @@ namespace CPDev.STComp05
         private Int32 Layout(STPou Pou, Int32 Start)
         {
             if (Pou.Size == -2)
-                throw new STParseError(Pou.Token, String.Format("Recursion in '{0}'", Pou.Nazwa));
+                throw new STParseError(Pou.Token, "Recursion in '{0}'", Pou.Nazwa);
             Pou.Size = -2;
             Int32 Addr = Start;
             foreach (STVariable it in Pou.Vars)
@@ -147,19 +130,16 @@ namespace CPDev.STComp05
             return BitConverter.GetBytes((UInt16)Addr);
         }
 
-        /// <summary>
-        /// The DEBUG element: code and data sizes, the variables with their addresses, the POUs and the listing
-        /// </summary>
+        // The DEBUG element: code and data sizes, the variables with their addresses, the POUs and the listing
         public void GenerateDebugFile(XmlDocument Doc, XmlElement Root, STParser.ParserArguments Args,
             String CodeFileName, String SourceFileName, DebugContents Contents)
         {
-            Int32 v = STParser.CompilerVersion;
-            XmlElement Debug = Add(Root, "DEBUG", "compiler", new Version(v >> 24, v >> 16 & 0xFF, v >> 8 & 0xFF, v & 0xFF).ToString(),
+            XmlElement Debug = STUtils.AddElement(Root, "DEBUG", "compiler", String.Join(".", BitConverter.GetBytes(STParser.CompilerVersion).Reverse()),
                 "lcf", Args.VMSpecFile, "source", String.IsNullOrEmpty(SourceFileName) ? Args.FileName : SourceFileName);
-            XmlElement CodeElem = Add(Debug, "CODE", "size", CodeAlloc.High.ToString());
+            XmlElement CodeElem = STUtils.AddElement(Debug, "CODE", "size", CodeAlloc.High.ToString());
             if (CodeFileName != null)
                 CodeElem.SetAttribute("file", CodeFileName);
-            Add(Debug, "DATA", "size", DataSize.ToString());
+            STUtils.AddElement(Debug, "DATA", "size", DataSize.ToString());
             AddVars(Debug, "", 0, Args.GlobalRoot.Lista.OfType<STVariable>());
             foreach (STPou it in Args.GlobalRoot.Lista.OfType<STPou>())
             {
@@ -168,7 +148,7 @@ namespace CPDev.STComp05
             }
             foreach (STPou it in Args.GlobalRoot.Lista.OfType<STPou>())
             {
-                XmlElement Pou = Add(Debug, "POU", "name", it.Nazwa, "kind", it.Token.Tekst.ToUpperInvariant());
+                XmlElement Pou = STUtils.AddElement(Debug, "POU", "name", it.Nazwa, "kind", it.Token.Tekst.ToUpperInvariant());
                 if (it.TypeCat != STTypeCat.Function)
                     Pou.SetAttribute("init", Labels[it.Nazwa + "?INIT"].ToString("X4"));
                 Pou.SetAttribute("code", Labels[it.Nazwa + "?CODE"].ToString("X4"));
@@ -190,7 +170,7 @@ namespace CPDev.STComp05
                     Text.AppendFormat("{0:X4}  {1}  {2} {3}\n", it.Address, String.Join(" ", it.Args.Select(op => Convert.ToHexString(Bytes(op))).Prepend(Convert.ToHexString(it.Code))),
                         it.Mnemonic, String.Join(", ", it.Args.Select(op => op.Tekst)));
             }
-            Add(Debug, "VMASM").InnerText = Text.ToString();
+            STUtils.AddElement(Debug, "VMASM").InnerText = Text.ToString();
         }
 
         // A VAR per variable, members of instances too, hidden and unplaced ones left out
@@ -200,20 +180,11 @@ namespace CPDev.STComp05
             {
                 if (it.Nazwa[0] == '?' || it.Offset < 0)
                     continue;
-                Add(Debug, "VAR", "name", Prefix + it.Nazwa, "addr", (Base + it.Offset).ToString("X4"), "size", it.Size.ToString(),
+                STUtils.AddElement(Debug, "VAR", "name", Prefix + it.Nazwa, "addr", (Base + it.Offset).ToString("X4"), "size", it.Size.ToString(),
                     "type", it.Block != null ? it.Block.Nazwa : it.Typ.Nazwa);
                 if (it.Block != null)
                     AddVars(Debug, Prefix + it.Nazwa + ".", Base + it.Offset, it.Block.Vars);
             }
-        }
-
-        private static XmlElement Add(XmlElement Parent, String Name, params String[] Attributes)
-        {
-            XmlElement Elem = Parent.OwnerDocument.CreateElement(Name);
-            for (Int32 i = 0; i < Attributes.Length; i += 2)
-                Elem.SetAttribute(Attributes[i], Attributes[i + 1]);
-            Parent.AppendChild(Elem);
-            return Elem;
         }
     }
 }
