@@ -218,6 +218,7 @@ namespace CPDev.STComp05
                 Result = DoCompilationProcess(Args, Text);
             return Args;
         }
+
         private void Guard(STPou It, Action Work)
         {
             Pou = It;
