@@ -46,7 +46,7 @@ namespace STComp05.Tests
         [InlineData(Vars + "r := i; END_PROGRAM", "", 2, "Type mismatch: 'REAL' and 'INT'")]
         [InlineData(Vars + "c := 1; END_PROGRAM", "", 2, "Assignment to constant 'c'")]
         [InlineData("FUNCTION_BLOCK F END_FUNCTION_BLOCK", "", 2, "^t.st: error: No program to execute")]
-        [InlineData("VAR_GLOBAL g : INT; END_VAR PROGRAM P VAR_EXTERNAL g : INT; END_VAR g := g + 1; END_PROGRAM", "", 0, "^00")]
+        [InlineData("VAR_GLOBAL varg : INT; END_VAR PROGRAM P VAR_EXTERNAL varg : INT; END_VAR varg := varg + 1; END_PROGRAM", "", 0, "^00")]
         [InlineData("VAR_GLOBAL g : INT; END_VAR FUNCTION_BLOCK F VAR x : INT; END_VAR x := g; END_FUNCTION_BLOCK PROGRAM P END_PROGRAM", "", 2, "Undeclared identifier 'g'")]
         [InlineData("PROGRAM P VAR_EXTERNAL h : INT; END_VAR END_PROGRAM", "", 2, "Global variable 'h : INT' is not declared")]
         // MEMCP f.IN, b, 1; CALB f, F?CODE; MEMCP c, f.Q, 1

@@ -8,7 +8,7 @@ namespace STComp05.Tests
 {
     public class LibraryTests
     {
-        const String Program = "(*$IMPORT 'timers.lcp'*) PROGRAM P VAR r : Ramp; v : INT; END_VAR r(Target := 10, Value => v); END_PROGRAM";
+        const String Program = "(*$IMPORT 'my_timers.lcp'*) PROGRAM P VAR r : Ramp; v : INT; END_VAR r(Target := 10, Value => v); END_PROGRAM";
 
         static Int32 Library(String Output, params String[] Options)
         {
@@ -35,30 +35,31 @@ namespace STComp05.Tests
         [Fact]
         public void ImportCompilesTheLibrarysPousForTheCapability()
         {
-            Library("timers.lcp", "--exportlist", "*");
+            Library("my_timers.lcp", "--exportlist", "*");
             Assert.Equal(0, Cli.Compile(Program));
             Assert.Matches("00-06-00-00-..-..-00-05-..-..-02-00-02-00", Cli.Code);    // CALB r, Ramp?CODE; MEMCP v, r.Value, 2
+            Assert.Equal(0, Cli.Compile(Program.Replace(".", "$2E")));
             Assert.Equal(2, Cli.Compile(Program, "--cf", "4000"));
-            Assert.Contains("t.st(1,1): error: Library 'timers.lcp' has no code for capability 4000", Cli.Out);
-            Cli.File("timers.lcp", File.ReadAllText(Path.Combine(Cli.Dir, "timers.lcp")).Replace("Target);", "Targt);"));
+            Assert.Contains("t.st(1,1): error: Library 'my_timers.lcp' has no code for capability 4000", Cli.Out);
+            Cli.File("my_timers.lcp", File.ReadAllText(Path.Combine(Cli.Dir, "my_timers.lcp")).Replace("Target);", "Targt);"));
             Assert.Equal(2, Cli.Compile(Program));
-            Assert.StartsWith("timers.lcp(4,34): error: Undeclared identifier 'Targt'", Cli.Out);
+            Assert.StartsWith("my_timers.lcp(4,34): error: Undeclared identifier 'Targt'", Cli.Out);
         }
 
         [Theory]
-        [InlineData(0, "", "timers.lcp", "arm.lcp")]
-        [InlineData(2, "At least two libraries are needed", "timers.lcp")]
-        [InlineData(2, "other.lcp: error: Library 'Other' is not 'Timers'", "timers.lcp", "other.lcp")]
-        [InlineData(2, "timers.lcp: error: Capability 0 is already in the merged library", "timers.lcp", "timers.lcp")]
-        [InlineData(2, "missing.lcp: error: Could not find file", "timers.lcp", "missing.lcp")]
+        [InlineData(0, "", "my_timers.lcp", "arm.lcp")]
+        [InlineData(2, "At least two libraries are needed", "my_timers.lcp")]
+        [InlineData(2, "other.lcp: error: Library 'Other' is not 'Timers'", "my_timers.lcp", "other.lcp")]
+        [InlineData(2, "my_timers.lcp: error: Capability 0 is already in the merged library", "my_timers.lcp", "my_timers.lcp")]
+        [InlineData(2, "missing.lcp: error: Could not find file", "my_timers.lcp", "missing.lcp")]
         public void MergeJoinsTheCapabilitiesOfOneLibrary(Int32 Exit, String Error, params String[] Files)
         {
-            Library("timers.lcp", "--exportlist", "*");
+            Library("my_timers.lcp", "--exportlist", "*");
             Library("arm.lcp", "--exportlist", "*", "--cf", "4000");
-            Cli.File("other.lcp", File.ReadAllText(Path.Combine(Cli.Dir, "timers.lcp")).Replace("Timers", "Other"));
+            Cli.File("other.lcp", File.ReadAllText(Path.Combine(Cli.Dir, "my_timers.lcp")).Replace("Timers", "Other"));
             Assert.Equal(Exit, Cli.Run(Files.Prepend("--lib-merge").ToArray()));
             Assert.Contains(Error, Cli.Out);
-            Assert.Equal(Exit == 0 ? 2 : 1, Cli.Xml("timers.lcp").SelectNodes("//CODE").Count);
+            Assert.Equal(Exit == 0 ? 2 : 1, Cli.Xml("my_timers.lcp").SelectNodes("//CODE").Count);
             Assert.Equal(Exit, Cli.Compile(Program, "--cf", "4000"));
             Assert.Equal(0, Cli.Compile(Program));
         }

@@ -301,7 +301,7 @@ namespace CPDev.STComp05
                 if (!Args.VMSpec.Types.TryGetValue(At.Tekst, out Pou.Vars[0].Typ))
                     throw new STParseError(At, "Unknown type '{0}'", At.Tekst);
             }
-            while (T[P].Tekst.StartsWith("VAR", StringComparison.OrdinalIgnoreCase))
+            while (T[P].Tekst.StartsWith("VAR", StringComparison.OrdinalIgnoreCase) && T[P + 1].Typ == STTokenType.Identifier)
                 VarSection();
             Pou.BodyStart = P;
         }

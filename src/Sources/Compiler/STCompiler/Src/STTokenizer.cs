@@ -96,7 +96,7 @@ namespace CPDev.STComp05
                     t.Tekst = m.Value.ToUpperInvariant();
                 if (t.Typ == STTokenType.Pragma)
                     t.Tekst = m.Groups["Text"].Value;
-                if (t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator && (t.Value = LiteralValue(t.Typ, m.Value.Replace("_", ""))) == null)
+                if (t.Typ > STTokenType.Identifier && t.Typ < STTokenType.Operator && (t.Value = LiteralValue(t.Typ, t.Typ == STTokenType.String ? m.Value : m.Value.Replace("_", ""))) == null)
                     t.Typ = STTokenType.Unknown;
                 if (!m.Groups["Skip"].Success)
                     Result.Items.Add(t);
@@ -115,7 +115,8 @@ namespace CPDev.STComp05
                 if (Typ == STTokenType.Real)
                     return Double.Parse(x, CultureInfo.InvariantCulture);
                 if (Typ == STTokenType.String)
-                    return Regex.Replace(x.Substring(1, x.Length - 2), @"\$(.)", "$1");
+                    return Regex.Replace(x.Substring(1, x.Length - 2), @"\$([\dA-Fa-f]{2}|.)", e => e.Length > 2 ? ((Char)Convert.ToByte(e.Value.Substring(1), 16)).ToString()
+                        : (e.Value[1] + "\n\n\f\r\t")["LNPRT".IndexOf(Char.ToUpperInvariant(e.Value[1])) + 1].ToString());
                 Double Ms = 0;
                 foreach (Match it in Regex.Matches(x.Substring(h + 1), @"([\d.]+)(ms|[dhms])", RegexOptions.IgnoreCase))
                     Ms += Double.Parse(it.Groups[1].Value, CultureInfo.InvariantCulture) * UnitMs[Array.IndexOf(Units, it.Groups[2].Value.ToLowerInvariant())];
