@@ -64,8 +64,7 @@ namespace STComp05
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String CompilerConfigFile = args[i + 1];
-                            ParamResult.Add("VMSpec", CompilerConfigFile);
+                            ParamResult.Add("VMSpec", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -77,8 +76,7 @@ namespace STComp05
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String DebugFile = args[i + 1];
-                            ParamResult.Add("DebugFile", DebugFile);
+                            ParamResult.Add("DebugFile", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -90,8 +88,7 @@ namespace STComp05
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String OutFile = args[i + 1];
-                            ParamResult.Add("OutputCode", OutFile);
+                            ParamResult.Add("OutputCode", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -105,8 +102,7 @@ namespace STComp05
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String LibCopy = args[i + 1];
-                            ParamResult.Add("LibCopy", LibCopy);
+                            ParamResult.Add("LibCopy", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -117,8 +113,7 @@ namespace STComp05
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String LibMenu = args[i + 1];
-                            ParamResult.Add("LibMenu", LibMenu);
+                            ParamResult.Add("LibMenu", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -131,8 +126,7 @@ namespace STComp05
                             }
                             try
                             {
-                                Int32 LibVer = Convert.ToInt32(args[i + 1], 16);
-                                ParamResult.Add("LibVer", LibVer);
+                                ParamResult.Add("LibVer", Convert.ToInt32(args[i + 1], 16));
                             }
                             catch (Exception ex)
                             {
@@ -151,8 +145,7 @@ namespace STComp05
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String ExportList = args[i + 1];
-                            ParamResult.Add("ExportList", ExportList);
+                            ParamResult.Add("ExportList", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -265,11 +258,9 @@ Usage (1 - 4):
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            Int32 CompilerFlags;
                             try
                             {
-                                CompilerFlags = Convert.ToInt32(args[i + 1], 16);
-                                ParamResult.Add("CompilerFlags", CompilerFlags);
+                                ParamResult.Add("CompilerFlags", Convert.ToInt32(args[i + 1], 16));
                             }
                             catch (Exception ex)
                             {
@@ -293,11 +284,9 @@ Usage (1 - 4):
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            Int32 ScannerFlags;
                             try
                             {
-                                ScannerFlags = Convert.ToInt32(args[i + 1], 16);
-                                ParamResult.Add("ScannerFlags", ScannerFlags);
+                                ParamResult.Add("ScannerFlags", Convert.ToInt32(args[i + 1], 16));
                             }
                             catch (Exception ex)
                             {
@@ -328,11 +317,9 @@ Usage (1 - 4):
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            Int32 LinkerFlags;
                             try
                             {
-                                LinkerFlags = Convert.ToInt32(args[i + 1], 16);
-                                ParamResult.Add("LinkerFlags", LinkerFlags);
+                                ParamResult.Add("LinkerFlags", Convert.ToInt32(args[i + 1], 16));
                             }
                             catch (Exception ex)
                             {
@@ -393,8 +380,7 @@ Usage (1 - 4):
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            String ErrorDest = args[i + 1];
-                            ParamResult.Add("ErrorDest", ErrorDest);
+                            ParamResult.Add("ErrorDest", args[i + 1]);
                             i++;
                         }
                         continue;
@@ -410,11 +396,9 @@ Usage (1 - 4):
                                 ErrorInfo = string.Format(argumentNotProvidedError, args[i]);
                                 return false;
                             }
-                            Int32 DCPOutputFlags;
                             try
                             {
-                                DCPOutputFlags = Convert.ToInt32(args[i + 1], 16);
-                                ParamResult.Add("DCPOutputFlags", DCPOutputFlags);
+                                ParamResult.Add("DCPOutputFlags", Convert.ToInt32(args[i + 1], 16));
                             }
                             catch (Exception ex)
                             {
@@ -444,8 +428,7 @@ Usage (1 - 4):
                                 return false;
                             }
                             i++;
-                            String defstr = args[i];
-							if (!STParser.ParseDefineSymbolsFromString(defstr, sintab,out ErrorInfo))
+							if (!STParser.ParseDefineSymbolsFromString(args[i], sintab,out ErrorInfo))
 								return false;
                         }
                         continue;
@@ -467,9 +450,8 @@ Usage (1 - 4):
                                 return false;
                             }
                             i++;
-                            String undefstr = args[i];
                             STTokenizer Scanner = new STTokenizer(2);
-                            TokenList Scanned = Scanner.TokenizeSTStream(undefstr.ToCharArray(), -4);
+                            TokenList Scanned = Scanner.TokenizeSTStream(args[i].ToCharArray(), -4);
                             if (Scanned.AdjustToZeroItem())
                             {
                                 do
@@ -863,7 +845,7 @@ Usage (1 - 4):
             String MyFilePath2 = "F:\\Projekty\\CPDev\\CPDev_root\\src\\VM\\vmspec\\VM-Praxis.xml";
             StreamReader r = new StreamReader(MyFilePath, Encoding.Default);     // o ile wiem " Encoding.Unicode" nie zmienia nic w ASCCI
             CPDevToSTCompiler05Brigde b1 = new CPDevToSTCompiler05Brigde();
-            b1.SetModuleLCID((int)CultureInfo.GetCultureInfo(1033).LCID);
+            b1.SetModuleLCID(CultureInfo.GetCultureInfo(1033).LCID);
             String template_file = r.ReadToEnd();
             r.Close();
 
