@@ -26,7 +26,7 @@ namespace STComp05
             ErrorInfo = null;
             ShowHelp = false;
             Int32 OptimizeLevel = 1;
-            List<String> testfilelist = new List<string>();
+            List<String> FileList = new List<string>();
 
             if ((args == null) || (args.Length == 0))
             {
@@ -151,7 +151,7 @@ namespace STComp05
                         continue;
                     case "--":
                         for (Int32 j = i + 1; j < args.Length; ++j)
-                            testfilelist.Add(args[j]);
+                            FileList.Add(args[j]);
                         i = args.Length;
                         continue;
                     case "--help":
@@ -491,7 +491,7 @@ Usage (1 - 4):
                         {
                             if(argLower[0] == Path.DirectorySeparatorChar)
                             {
-                                testfilelist.Add(args[i]);
+                                FileList.Add(args[i]);
                             }
                             else
                             {
@@ -501,13 +501,13 @@ Usage (1 - 4):
                         }
                         else
                         {
-                            testfilelist.Add(args[i]);
+                            FileList.Add(args[i]);
                         }
                         break;
                 }
             }
 
-            CodeFileName = testfilelist.ToArray();
+            CodeFileName = FileList.ToArray();
             if (CodeFileName.Length == 0)
             {
                 ErrorInfo = "No files to compile";
@@ -680,11 +680,11 @@ Usage (1 - 4):
                             }
                             else
                             {
-                                Int32 Optimu = (Int32)ToParsArgs["OptimizeLevel"];
-                                if (Optimu > 0)
+                                Int32 OptimizeLevel = (Int32)ToParsArgs["OptimizeLevel"];
+                                if (OptimizeLevel > 0)
                                 {
                                     Boolean total_found = true;
-                                    for (Int32 Count = 0; Count < Optimu && compile_result &&
+                                    for (Int32 Count = 0; Count < OptimizeLevel && compile_result &&
                                         total_found != false; Count++)
                                     {
                                         compile_result &= p.RemoveUnusedTypes(args_out, out total_found);
